@@ -428,7 +428,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                     // With at most one instance, only one client can be served at a time. If the
                     // name is still held, construction throws IOException and is retried every 500
                     // ms.
-                    _pipeToServer = new NamedPipeServerStream("LanviTia.StreamingScoreboard.DLPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    _pipeToServer = new NamedPipeServerStream("LanviTia.StreamingScoreboard.DLPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 }
                 catch (IOException)
                 {
@@ -477,10 +477,12 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                     }
 
                     shouldExit = ProcessMessage(rObject);
+                    if (shouldExit)
+                        break;
                 }
 
-                // The flag is checked only after the connection has ended. When it is set, the
-                // pipe is left open for Dispose to close.
+                // A quit ends the connection loop and sets the flag. When it is set, the pipe is
+                // left open for Dispose to close.
                 if (shouldExit)
                 {
                     break;
