@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
-using ColoradoTime.WpfHelpers.Data.Commands;
+using LanviTia.WpfHelpers.Data.Commands;
 
 namespace MelteNix.BaseClasses
 {
@@ -27,6 +27,7 @@ namespace MelteNix.BaseClasses
             // The OK command's parameter is passed to Ok, which stores it in Parameter.
             _okCommand = new DebouncedDelegateCommand<object>(Ok, CanOk);
             _cancelCommand = new DebouncedDelegateCommand(Cancel, CanCancel);
+            PropertyChanged += OnPropertyChanged;
 
             // By default both buttons are allowed. Clearing CanClose blocks both; clearing
             // CanEscape blocks only Cancel.

@@ -1,4 +1,3 @@
-using LanviTia.CommonData.Models.Scoreboard;
 using MelteNix.Models;
 using System.Collections.Generic;
 using System;
@@ -160,7 +159,7 @@ namespace MelteNix.Services
 			InputData[poolAndTimer].SwimmingData.RunningTime = runningTime;
 			_eventAggregator.GetEvent<RunningTimeChangedEvent>().Publish(
 				new RunningTimeChangedEventArgs(
-					poolAndTimer.PoolIdentifier, poolAndTimer.TimerNumber
+					poolAndTimer.PoolIdentifier, poolAndTimer.TimerNumber, runningTime.StringToTimeSpan(out TimeSpan parsed) ? parsed : TimeSpan.Zero
 					)
 				);
 

@@ -888,10 +888,10 @@ internal class NdiRenderer : BindableBase
         var laneIndex = Settings.LaneOneOnBottom ? Settings.LaneCount - laneNumber : laneNumber - 1;
         LaneDataForOverlay laneData = _dataStore.InputData[poolAndtimer].SwimmingData.Lanes[laneIndex];
 
-        // Outside preview mode, lanes that are Clear or Undefined draw nothing. This includes
+        // Outside preview mode, lanes that are Clear or None draw nothing. This includes
         // lanes that finished a vanish animation on an earlier frame.
         if (!AdjustingLanes && 
-            (laneData.LaneRenderingState == LaneRenderingState.Clear || laneData.LaneRenderingState == LaneRenderingState.Undefined))
+            (laneData.LaneRenderingState == LaneRenderingState.Clear || laneData.LaneRenderingState == LaneRenderingState.None))
             return;
 
         var displayLane = laneData.DisplayLaneNumber;

@@ -27,7 +27,7 @@ namespace MelteNix.Settings
 		{
 			Version = UserSettings.CurrentVersion;
 			RendererSettings rs = new RendererSettings();
-			rs.PoolId = PoolIdentifier.One;
+			rs.PoolId = PoolIdentifier.Pool1;
 			rs.TimerNumber = 1;
 			rs.Sport = CurrentSport.Swimming;
 			rs.ScoreboardType = ScoreboardType.Floating;

@@ -375,7 +375,8 @@ internal class RendererViewModel : ViewModelBase
                 StopRenderingCommand.RaiseCanExecuteChanged();
                 break;
             case nameof(RendererSettings.UseLowQuality):
-                AdjustRendererForQuality(false);
+                // Settings applied at start already hold offsets for their quality.
+                AdjustRendererForQuality(!PublishSettingsChanges);
                 if (PublishSettingsChanges)
                 {
                     _eventAggregator.GetEvent<UpdateAndSaveSettingsEvent>().Publish();

@@ -7,7 +7,6 @@ using MelteNix.PubSubEvents;
 using MelteNix.ViewModels;
 using LanviTia.WpfHelpers.Helpers;
 using MelteNix.Logging;
-using MelteNix.Renderers;
 using Prism.Events;
 using Prism.Ioc;
 using MahApps.Metro.Controls;
