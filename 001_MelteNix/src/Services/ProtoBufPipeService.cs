@@ -185,6 +185,10 @@ namespace MelteNix.Services
                 }
                 catch (ObjectDisposedException)
                 {}
+                // Where pipes are sockets (Linux), closing the pipe under a pending read, or the
+                // server dropping it, fails the read with an IOException instead.
+                catch (IOException)
+                {}
                 catch (OperationCanceledException)
                 {
                     _logger.LogTrace(@"Pipe Canceled");
@@ -194,7 +198,7 @@ namespace MelteNix.Services
                 {}
                 
 
-                // A null message comes from end of stream or from a swallowed disposed or
+                // A null message comes from end of stream or from a swallowed disposed, I/O or
                 // missing-method exception, and either way it ends the loop.
                 if (msg is null)
                     break;
