@@ -1,3 +1,4 @@
+using LanviTia.TenDukeClients.Services.Clients;
 using MelteNix.Common;
 using MelteNix.Interfaces;
 using MelteNix.Logging;
@@ -40,6 +41,8 @@ internal static class TestProgram
                 container.RegisterSingleton<IClientLogger, ClientLogger>();
                 container.RegisterSingleton<DataStoreService>();
                 container.RegisterInstance(userSettingsMgr);
+                container.RegisterSingleton<TenDukeAuthClient>(_ => new TenDukeAuthClient(null, "https://id.fabrikam.example", "YOUR_CLIENT_ID", "Software\\LanviTia\\MelteNix", "http://localhost:*/oidc-cb", null, true))
+                    .RegisterSingleton<TenDukeApiClient>(provider => new TenDukeApiClient("https://id.fabrikam.example", provider.Resolve<TenDukeAuthClient>()));
                 return _container = container;
             }
         }

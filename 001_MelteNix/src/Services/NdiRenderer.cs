@@ -872,6 +872,36 @@ internal class NdiRenderer : BindableBase
     }
 
     /// <summary>
+    /// Moves the focused pool corner, right and down being positive on screen. X offsets count
+    /// from the side the pool starts from, and the bottom offsets from the bottom of the frame,
+    /// so those move the other way.
+    /// </summary>
+    public void MoveFocusedCorner(int horizontal, int vertical)
+    {
+        if (Settings.FromRightSide)
+            horizontal = -horizontal;
+
+        if (LanesTopBlocksFocused)
+        {
+            Settings.LanesTopOffsetX += horizontal;
+            Settings.LanesTopOffsetY += vertical;
+        }
+        else if (LanesTopEdgeFocused)
+        {
+            Settings.LanesTopEdgeOffsetY += vertical;
+        }
+        else if (LanesBottomBlocksFocused)
+        {
+            Settings.LanesBottomOffsetX += horizontal;
+            Settings.LanesBottomOffsetY -= vertical;
+        }
+        else if (LanesBottomEdgeFocused)
+        {
+            Settings.LanesBottomEdgeOffsetY -= vertical;
+        }
+    }
+
+    /// <summary>
     /// Draws one lane of the in-pool overlay: the lane or place box, the team box, an optional time
     /// box and the name box. Each element is laid out in a flat source rectangle and then
     /// perspective-warped onto the pool. laneNumber is the row counted from the top. laneIndex is

@@ -123,32 +123,8 @@ internal class RendererOptionsViewModel : DialogViewModelBase
         _eventAggregator.GetEvent<PoolSetupCornerFocusedEvent>().Publish();
     }
 
-    /// <summary>
-    /// Moves the focused corner with the joystick, right and down being positive on screen. X
-    /// offsets count from the side the pool starts from, and the bottom offsets from the bottom
-    /// of the frame, so those move the other way.
-    /// </summary>
     public void OnScreenJoystick_OnMoved(OnScreenJoystick sender, VirtualJoystickEventArgs args)
     {
-        var settings = Renderer.Settings;
-        var horizontal = settings.FromRightSide ? -args.Horizontal : args.Horizontal;
-        if (Renderer.LanesTopBlocksFocused)
-        {
-            settings.LanesTopOffsetX += horizontal;
-            settings.LanesTopOffsetY += args.Vertical;
-        }
-        else if (Renderer.LanesTopEdgeFocused)
-        {
-            settings.LanesTopEdgeOffsetY += args.Vertical;
-        }
-        else if (Renderer.LanesBottomBlocksFocused)
-        {
-            settings.LanesBottomOffsetX += horizontal;
-            settings.LanesBottomOffsetY -= args.Vertical;
-        }
-        else if (Renderer.LanesBottomEdgeFocused)
-        {
-            settings.LanesBottomEdgeOffsetY -= args.Vertical;
-        }
+        Renderer.MoveFocusedCorner(args.Horizontal, args.Vertical);
     }
 }
