@@ -1,19 +1,16 @@
-using System.IO.Pipes;
 using MelteNix.Common;
 using MelteNix.Enums;
 using MelteNix.Settings;
 using MelteNix.ViewModels;
 using ProtoBuf;
 using Xunit;
+using static MelteNix.Tests.ProtoBufPipeServiceTests;
 using static MelteNix.Tests.TestProgram;
 
 namespace MelteNix.Tests;
 
 public class MainWindowViewModelTests
 {
-    private static NamedPipeServerStream NewServer() =>
-        new("LanviTia.StreamingScoreboard.DLPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-
     private static ActivatePoolMessage ReadActivation(Stream server) =>
         Assert.IsType<ActivatePoolMessage>(Serializer.DeserializeWithLengthPrefix<MessageBase>(server, PrefixStyle.Base128));
 

@@ -14,7 +14,7 @@ public class ProtoBufPipeServiceTests
     /// <summary>
     /// DisplayLink's end of the pipe, which the test writes messages into.
     /// </summary>
-    private static NamedPipeServerStream NewServer() =>
+    internal static NamedPipeServerStream NewServer() =>
         new("LanviTia.StreamingScoreboard.DLPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private static void Send(Stream server, MessageBase message) => Serializer.SerializeWithLengthPrefix(server, message, PrefixStyle.Base128);
@@ -45,8 +45,12 @@ public class ProtoBufPipeServiceTests
         Eventually(() => DataStore.InputData[new(PoolIdentifier.Pool4, 4)].SwimmingData.Lanes[1].LastName == "Okafor");
 
         Events.GetEvent<ActivatePoolEvent>().Publish(new ActivatePoolMessage { PoolId = PoolIdentifier.Aurora, TimerNumber = 2, IsActive = true });
-        var activation = Assert.IsType<ActivatePoolMessage>(Serializer.DeserializeWithLengthPrefix<MessageBase>(server, PrefixStyle.Base128));
-        Assert.Equal((PoolIdentifier.Aurora, 2, true), (activation.PoolId, activation.TimerNumber, activation.IsActive));
+        ActivatePoolMessage activation;
+        // Shells built by other tests may ask for their own pools on the same pipe.
+        do
+            activation = Assert.IsType<ActivatePoolMessage>(Serializer.DeserializeWithLengthPrefix<MessageBase>(server, PrefixStyle.Base128));
+        while (activation.PoolId != PoolIdentifier.Aurora);
+        Assert.Equal((2, true), (activation.TimerNumber, activation.IsActive));
 
         Send(server, new MessageBase { Data = "Quit" });
         Eventually(() => service.DataInputStatus == DataInputStatus.Closed && closedEvents == 1);
