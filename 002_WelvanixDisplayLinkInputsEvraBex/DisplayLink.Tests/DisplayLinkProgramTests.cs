@@ -72,7 +72,10 @@ namespace DisplayLink.Tests
                     // A second launch hands over to the running one and exits.
                     using (var second = StartDisplayLink(feedFile))
                     {
-                        Assert.True(second.WaitForExit(15000));
+                        var exited = second.WaitForExit(15000);
+                        if (!exited)
+                            second.Kill();
+                        Assert.True(exited);
                         Assert.Equal(0, second.ExitCode);
                     }
 

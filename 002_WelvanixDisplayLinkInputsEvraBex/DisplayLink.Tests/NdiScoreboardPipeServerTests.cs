@@ -206,10 +206,15 @@ namespace DisplayLink.Tests
         [Fact]
         public void TheNextClientConnectsAfterOneLeaves()
         {
+            PipeClient.SetItem("SCBD_SW_HIDDEN_SPORT", 1, null, 0, "Swimming");
             using (StartServer())
             {
+                // The first leaves with data still unread.
                 using (var first = new PipeClient())
-                    Assert.IsType<ApiVersionNumberMessage>(first.Read());
+                {
+                    first.Activate(PoolIdentifier.Pool1, 1);
+                    first.ReadUntil<LaneDataMessage>(PoolIdentifier.Pool1, 1);
+                }
 
                 // The server notices the leave on its next read and opens a fresh pipe.
                 Thread.Sleep(500);

@@ -457,7 +457,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                     try
                     {
                         // This blocks until a full frame arrives. A null result means the client
-                        // closed the pipe, and a ProtoException means an unreadable frame. Both
+                        // closed the pipe, and a ProtoException means an unreadable frame. These
                         // drop only this connection, and the outer loop then opens a fresh pipe.
                         rObject = Serializer.DeserializeWithLengthPrefix<MessageBase>(_pipeToServer, PrefixStyle.Base128);
                     }
@@ -467,6 +467,12 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                         return;
                     }
                     catch (ProtoException)
+                    {
+                        break;
+                    }
+                    // Where pipes are sockets (Linux), a client that leaves with data still unread
+                    // resets the connection, and the read fails with an IOException instead.
+                    catch (IOException)
                     {
                         break;
                     }
