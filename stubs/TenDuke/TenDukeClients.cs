@@ -10,10 +10,7 @@ namespace LanviTia.TenDukeClients.Services.Clients
     {
         public TenDukeAuthClient(HttpClient? httpClient, string baseUri, string clientId, string storageKey, string redirectUri, string? scope, bool useSystemBrowser)
         {
-            BaseUri = baseUri;
         }
-
-        public string BaseUri { get; }
     }
 
     public class TenDukeApiClient

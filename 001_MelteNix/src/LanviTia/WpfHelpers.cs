@@ -91,9 +91,9 @@ namespace LanviTia.WpfHelpers.Helpers
     /// </summary>
     public class Execute : IExecute
     {
-        public static Dispatcher? Dispatcher { get; private set; }
+        private static Dispatcher? _dispatcher;
 
-        public static void InitializeWithDispatcher() => Dispatcher = Dispatcher.CurrentDispatcher;
+        public static void InitializeWithDispatcher() => _dispatcher = Dispatcher.CurrentDispatcher;
     }
 }
 
@@ -108,12 +108,12 @@ namespace LanviTia.WpfHelpers.Services
     /// </summary>
     public class DialogService : IDialogService
     {
+        private readonly string _shellName;
+
         public DialogService(string shellName, LanviTia.WpfHelpers.Helpers.IExecute execute)
         {
-            ShellName = shellName;
+            _shellName = shellName;
         }
-
-        public string ShellName { get; }
     }
 
     public interface IFileDialogService
