@@ -66,11 +66,11 @@ namespace Welvanix.DisplayLink.Stubs.TimingConsoles
             foreach (var line in lines)
             {
                 var parts = line.Split(new[] { '|' }, 6);
-                if (parts.Length < 6 || !int.TryParse(parts[4].Trim(), out var timer))
+                if (parts.Length < 6 || !int.TryParse(parts[4].Trim(), out _))
                     continue;
 
                 var key = string.Join("|", parts, 0, 5);
-                core.SetDataItemInClass(parts[0].Trim(), parts[1].Trim(), Number(parts[2]), Number(parts[3]), timer, parts[5]);
+                Write(core, parts, parts[5]);
                 seen.Add(key);
                 _written[key] = parts;
             }
@@ -80,10 +80,14 @@ namespace Welvanix.DisplayLink.Stubs.TimingConsoles
                 if (seen.Contains(gone))
                     continue;
 
-                var parts = _written[gone];
-                core.SetDataItemInClass(parts[0].Trim(), parts[1].Trim(), Number(parts[2]), Number(parts[3]), int.Parse(parts[4].Trim()), string.Empty);
+                Write(core, _written[gone], string.Empty);
                 _written.Remove(gone);
             }
+        }
+
+        private static void Write(DisplayLinkCore core, string[] parts, string value)
+        {
+            core.SetDataItemInClass(parts[0].Trim(), parts[1].Trim(), Number(parts[2]), Number(parts[3]), int.Parse(parts[4].Trim()), value);
         }
 
         private static int? Number(string text)
