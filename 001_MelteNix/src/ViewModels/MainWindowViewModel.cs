@@ -14,6 +14,7 @@ using MelteNix.Services;
 using MelteNix.Settings;
 using MelteNix.Views;
 using Microsoft.Extensions.Logging;
+using Microsoft.WindowsAPICodePack.Net;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -58,12 +59,14 @@ internal class MainWindowViewModel : BindableBase
         eventAggregator.GetEvent<ProtoBufPipeOpenedEvent>().Subscribe(ActivatePools);
         eventAggregator.GetEvent<ProtoBufPipeClosedEvent>().Subscribe(OnPipeClosed, ThreadOption.BackgroundThread);
         CloseCommand = new DelegateCommand<CancelEventArgs>(OnClose);
+        var networks = NetworkListManager.GetNetworks(NetworkConnectivityLevels.Connected).ToList();
         NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up)
             .SelectMany(n => n.GetIPProperties().UnicastAddresses
                 .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
                 .Select(a => new NetworkInterfaceInfo(n.Name, n.NetworkInterfaceType.NetworkInterfaceTypeToString(), a.Address.ToString(),
-                    a.Address.GetSubnetAddress(a.IPv4Mask), StringHelpers.NetworkCategoryToString(null))))
+                    a.Address.GetSubnetAddress(a.IPv4Mask), StringHelpers.NetworkCategoryToString(networks.FirstOrDefault(w =>
+                        w.Connections.Any(c => c.AdapterId.ToString("B").Equals(n.Id, StringComparison.OrdinalIgnoreCase)))?.Category))))
             .ToList();
     }
 
