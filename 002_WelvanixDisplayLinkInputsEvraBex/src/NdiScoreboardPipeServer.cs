@@ -159,13 +159,15 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
             {
                 // This lock keeps the two timer threads and the read thread from interleaving the
                 // bytes of different messages on the pipe. The read thread replaces the pipe
-                // object on every reconnect, so the lock object changes with it. Before the first
-                // pipe exists, locking null throws ArgumentNullException, which the catch-all
-                // below swallows, so such sends are dropped.
-                lock (_pipeToServer)
+                // object on every reconnect, so the field is read once and the pipe that is locked
+                // is the one written to. Before the first pipe exists, locking null throws
+                // ArgumentNullException, which the catch-all below swallows, so such sends are
+                // dropped.
+                var pipe = _pipeToServer;
+                lock (pipe)
                 {
-                    if (_pipeToServer?.IsConnected == true) //don't send the message if we aren't connected
-                        Serializer.SerializeWithLengthPrefix(_pipeToServer, message, PrefixStyle.Base128);
+                    if (pipe?.IsConnected == true) //don't send the message if we aren't connected
+                        Serializer.SerializeWithLengthPrefix(pipe, message, PrefixStyle.Base128);
                 }
             }
             catch (ObjectDisposedException)
