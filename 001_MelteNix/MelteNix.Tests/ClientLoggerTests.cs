@@ -30,6 +30,10 @@ public class ClientLoggerTests
         Assert.DoesNotContain("update 1.2.3 found", written);
         Assert.Contains(nameof(ProgramAndUpdaterMessagesGoToTheDailyFile) + " was called", written);
 
+        // An exception logged with a message keeps its type, text and stack.
+        logger.LogError(new InvalidOperationException("pipe gone"), "read failed");
+        Assert.Contains("read failed System.InvalidOperationException: pipe gone", Written());
+
         logger.FileLogLevel = NLog.LogLevel.Debug;
         logger.PrintMessage("update {0} found", "1.2.3");
         Assert.Contains("update 1.2.3 found", Written());

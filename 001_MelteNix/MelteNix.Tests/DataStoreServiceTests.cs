@@ -60,6 +60,11 @@ public class DataStoreServiceTests
 
         Assert.Equal(new[] { RaceRunningState.Reset, RaceRunningState.Running, RaceRunningState.Reset, RaceRunningState.Running }, states);
         Assert.Equal(TimeSpan.FromSeconds(1), swimming.LastParsedRunningTime);
+        // Two and three fraction digits are read too.
+        Clock("1.25");
+        Assert.Equal(TimeSpan.FromSeconds(1.25), swimming.LastParsedRunningTime);
+        Clock("0:02.125");
+        Assert.Equal(TimeSpan.FromSeconds(2.125), swimming.LastParsedRunningTime);
     }
 
     [Fact]

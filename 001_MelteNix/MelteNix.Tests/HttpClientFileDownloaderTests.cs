@@ -106,13 +106,16 @@ public sealed class HttpClientFileDownloaderTests : IDisposable
         downloader.DownloadFileCompleted += (_, args) => completed.Add(args);
 
         await downloader.DownloadFile(new Uri($"http://127.0.0.1:{FreePort()}/latest"), Path.GetTempFileName());
+        // An error status fails the download too.
+        await downloader.DownloadFile(new Uri(_root + "missing"), Path.GetTempFileName());
         downloader.CancelDownload();
         await downloader.DownloadFile(new Uri(_root + "latest"), Path.GetTempFileName());
 
-        Assert.Equal(2, completed.Count);
+        Assert.Equal(3, completed.Count);
         Assert.IsType<HttpRequestException>(completed[0].Error);
         Assert.False(completed[0].Cancelled);
-        Assert.IsAssignableFrom<OperationCanceledException>(completed[1].Error);
-        Assert.True(completed[1].Cancelled);
+        Assert.Equal(HttpStatusCode.NotFound, Assert.IsType<HttpRequestException>(completed[1].Error).StatusCode);
+        Assert.IsAssignableFrom<OperationCanceledException>(completed[2].Error);
+        Assert.True(completed[2].Cancelled);
     }
 }

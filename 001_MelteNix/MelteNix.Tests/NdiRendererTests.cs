@@ -101,7 +101,12 @@ public class NdiRendererTests
         await renderer.StopRenderingAsync();
         Assert.False(renderer.Renderer.IsRendering);
         Assert.All(Sender.LastFrame("SCBD #11 - Swimming Basic Grid")!.Pixels, b => Assert.Equal(0, b));
-        }
+
+        // A frame that fails ends the stream, and rendering then shows as stopped.
+        renderer.Renderer.Settings.LaneCount = 0;
+        await renderer.StartRenderingAsync();
+        Eventually(() => !renderer.Renderer.IsRendering);
+    }
 
     [Fact]
     public async Task LaneGraphicsSlideInWithTheStartListAndShowResults()
@@ -145,6 +150,12 @@ public class NdiRendererTests
         Eventually(() => lanes[1].LaneRenderingState == LaneRenderingState.Clear, 30);
         Assert.Equal((LaneRenderingState.Finish, TransitionDirection.None), (lanes[0].LaneRenderingState, lanes[0].TransitionDirection));
         Assert.True(Ink(await RenderAsync(renderer), new Rectangle(680, 30, 800, 90), Clear) > 1000);
+
+        // With lane one on the bottom and more rows than lanes held, the rows past them are skipped.
+        renderer.Renderer.Settings.LaneOneOnBottom = true;
+        renderer.Renderer.Settings.LaneCount = 13;
+        await RenderAsync(renderer);
+        Assert.True(renderer.Renderer.IsRendering);
         await renderer.StopRenderingAsync();
     }
 
@@ -209,11 +220,38 @@ public class NdiRendererTests
         Assert.Equal((480, 1080), (frame.Width, frame.Height));
         Assert.All(frame.Pixels, b => Assert.Equal(0, b));
 
-        // Pool 2, timer 2 has no swimmers; the preview shows sample lanes all the same.
+        // Pool 2, timer 2 has no swimmers; the preview shows sample lanes all the same, twelve here.
         var preview = NewRenderer(18, CurrentSport.Swimming, ScoreboardType.Floating, PoolIdentifier.Pool2, 2);
         preview.Renderer.AdjustingLanes = true;
+        preview.Renderer.Settings.LaneCount = 12;
         frame = await RenderAsync(preview);
         await preview.StopRenderingAsync();
         Assert.True(Ink(frame, new Rectangle(50, 131, 400, 50), Color.FromArgb(10, 112, 236)) > 200);
+        Assert.True(Ink(frame, new Rectangle(765, 130 + 11 * 34, 145, 32), Color.FromArgb(10, 100, 210)) > 100);
+    }
+
+    [Fact]
+    public async Task WithNoDataForThePoolAndTimerNothingIsDrawnAndRenderingGoesOn()
+    {
+        // A sport changed while rendering clears the pool, and the new sport's first type is drawn.
+        var changed = NewRenderer(19, CurrentSport.Swimming, ScoreboardType.Floating, PoolIdentifier.Pool1, 1);
+        changed.Renderer.Settings.UseCustomName = true;
+        changed.Renderer.Settings.StreamName = "No data";
+        await RenderAsync(changed);
+        changed.Renderer.Settings.Sport = CurrentSport.Diving;
+        Assert.Equal((ScoreboardType.JudgesAwardsResult, PoolIdentifier.None), (changed.Renderer.Settings.ScoreboardType, changed.Renderer.Settings.PoolId));
+        Assert.All((await RenderAsync(changed)).Pixels, b => Assert.Equal(0, b));
+        changed.Renderer.Settings.Sport = CurrentSport.WaterPolo;
+        Assert.Equal(ScoreboardType.TimeAndScoresBug, changed.Renderer.Settings.ScoreboardType);
+        Assert.All((await RenderAsync(changed)).Pixels, b => Assert.Equal(0, b));
+        Assert.True(changed.Renderer.IsRendering);
+        await changed.StopRenderingAsync();
+
+        // Water polo starts without a timer.
+        var bar = NewRenderer(20, CurrentSport.WaterPolo, ScoreboardType.TimeAndScoresBar, PoolIdentifier.Renvenix, 1);
+        bar.Renderer.Settings.TimerNumber = 0;
+        Assert.All((await RenderAsync(bar)).Pixels, b => Assert.Equal(0, b));
+        Assert.True(bar.Renderer.IsRendering);
+        await bar.StopRenderingAsync();
     }
 }

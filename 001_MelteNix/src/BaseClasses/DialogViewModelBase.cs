@@ -139,7 +139,7 @@ namespace MelteNix.BaseClasses
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs args)
         {
-            if (args.PropertyName == "CanClose")
+            if (args.PropertyName == "CanClose" || args.PropertyName == "CanEscape")
             {
                 var dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 

@@ -22,8 +22,8 @@ public static class ExtensionMethods
     }
 
     /// <summary>
-    /// Streams the response body into filePath chunk by chunk. The file is opened only after the
-    /// response arrives, and File.Create truncates any existing file.
+    /// Streams the response body into filePath chunk by chunk. The file is opened only after a
+    /// successful response arrives, and File.Create truncates any existing file.
     /// </summary>
     public static async Task DownloadFileAsync(
         this HttpClient client,
@@ -36,6 +36,7 @@ public static class ExtensionMethods
         var buffer = new byte[bufferSize];
 
         await using var requestStream = await (await client.GetAsync(requestUri, ct))
+            .EnsureSuccessStatusCode()
             .Content
             .ReadAsStreamAsync(ct);
 
@@ -60,15 +61,15 @@ public static class ExtensionMethods
     }
 
     /// <summary>
-    /// TryParseExact tries these in order and the first match wins. For example, "1:05.3" matches
-    /// the first format as 1 min 5.3 s.
+    /// TryParseExact tries these in order and the first match wins. Each pattern takes one, two or
+    /// three fraction digits. For example, "1:05.3" matches the first format as 1 min 5.3 s.
     /// </summary>
     private static readonly string[] _timeSpanFormats =
     [
-        @"%m\:ss\.f",
-        @"\:ss\.f",
-        @"s\.f",
-        @"\.f"
+        @"%m\:ss\.f", @"%m\:ss\.ff", @"%m\:ss\.fff",
+        @"\:ss\.f", @"\:ss\.ff", @"\:ss\.fff",
+        @"s\.f", @"s\.ff", @"s\.fff",
+        @"\.f", @"\.ff", @"\.fff"
     ];
 
     /// <summary>

@@ -44,5 +44,9 @@ public static class GraphicsHelper
         }
 
         g.DrawString(str, font, brush, rect, fmt);
+
+        // Only the shrunk font was made here; the caller's font stays theirs.
+        if (xRatio < 1)
+            font.Dispose();
     }
 }

@@ -12,7 +12,7 @@ namespace MelteNix.Helpers;
 
 public class HttpClientFileDownloader : IUpdateDownloader, IDisposable
 {
-    private readonly CancellationTokenSource _welvanix;
+    private CancellationTokenSource _welvanix;
     private readonly HttpClient _httpClient;
     
     public bool IsDownloading { get; private set; }
@@ -29,7 +29,8 @@ public class HttpClientFileDownloader : IUpdateDownloader, IDisposable
 
     public void CancelDownload()
     {
-        // The token is shared by every download from this instance and stays cancelled once set.
+        // The token is shared by every download from this instance. Once set, it stays cancelled
+        // until a download that it ended has finished.
         _welvanix.Cancel();
     }
 
@@ -80,6 +81,9 @@ public class HttpClientFileDownloader : IUpdateDownloader, IDisposable
             finally {
                 // This is cleared before either completion event fires.
                 IsDownloading = false;
+                // A cancelled token is replaced here, so the next download can run.
+                if (_welvanix.IsCancellationRequested)
+                    _welvanix = new CancellationTokenSource();
             }
             
             DownloadFileCompleted?.Invoke(null, new AsyncCompletedEventArgs(null, _welvanix.Token.IsCancellationRequested, null));

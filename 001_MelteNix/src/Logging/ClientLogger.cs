@@ -66,7 +66,7 @@ internal class ClientLogger : IClientLogger, Microsoft.Extensions.Logging.ILogge
     public ClientLogger()
     {
         LoggingConfiguration loggingConfiguration = new();
-        string singleLineWithException = "${date:format=yyyyMMdd_HHmmss.ffff} ${message}";
+        string singleLineWithException = "${date:format=yyyyMMdd_HHmmss.ffff} ${message}${onexception:inner= ${exception:format=tostring}}";
 
 
         FileTarget fileTargetReal = new()
@@ -82,7 +82,7 @@ internal class ClientLogger : IClientLogger, Microsoft.Extensions.Logging.ILogge
 
         DebuggerTarget debuggerTargetReal = new()
         {
-            Layout = "${date:format=yyyyMMdd_HHmmss.ffff} ${message}",
+            Layout = singleLineWithException,
         };
         AsyncTargetWrapper debuggerTarget = new AsyncTargetWrapper(debuggerTargetReal);
         loggingConfiguration.AddTarget("debugger", debuggerTarget);
@@ -105,7 +105,7 @@ internal class ClientLogger : IClientLogger, Microsoft.Extensions.Logging.ILogge
 
     public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
     {
-        Log($"{eventId.Id} - {formatter(state, exception)}", logLevel);
+        Log($"{eventId.Id} - {formatter(state, exception)}", logLevel, exception);
     }
 
     public void LogWithMemberName(Microsoft.Extensions.Logging.LogLevel logLevel, string format = "{0}", [CallerMemberName] string member = "")
@@ -114,9 +114,9 @@ internal class ClientLogger : IClientLogger, Microsoft.Extensions.Logging.ILogge
         Log(String.Format(format, member), logLevel);
     }
 
-    public void Log(string message, Microsoft.Extensions.Logging.LogLevel logLevel)
+    public void Log(string message, Microsoft.Extensions.Logging.LogLevel logLevel, Exception exception = null)
     {
-        var logEvent = new LogEventInfo(logLevel.ToNLogLevel(), "main", message);
+        var logEvent = new LogEventInfo(logLevel.ToNLogLevel(), "main", message) { Exception = exception };
         LogManager.GetLogger("main").Log(logEvent);
     }
 

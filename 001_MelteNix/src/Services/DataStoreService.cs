@@ -22,6 +22,7 @@ namespace MelteNix.Services
 	{
 		private readonly IEventAggregator _eventAggregator;
 		private readonly IClientLogger _logger;
+		private int _pipeChanges;
 
 		public DataStoreService(IClientLogger logger, IEventAggregator eventAggregator)
 		{
@@ -49,18 +50,21 @@ namespace MelteNix.Services
 
 		void OnProtoBufPipeClosed()
 		{
+			_pipeChanges++;
 			DataSettled = false;
 		}
 
 		/// <summary>
 		/// async void, so nothing awaits this. DataSettled only turns true two seconds after the
-		/// pipe opens, which gives the first burst of data time to arrive. A close during that wait
-		/// is overwritten when the delay ends.
+		/// pipe opens, which gives the first burst of data time to arrive. After a close during that
+		/// wait it stays false.
 		/// </summary>
 		async void OnProtoBufPipeOpened()
 		{
+			var pipeChange = ++_pipeChanges;
 			await Task.Delay(2000);
-			DataSettled = true;
+			if (pipeChange == _pipeChanges)
+				DataSettled = true;
 		}
 
 		public void ProcessLaneDataMessage(LaneDataMessage msg)

@@ -109,8 +109,7 @@ internal class NdiRenderer : BindableBase
         dataFont = new(LaneNumberFontFamily, 36, GraphicsUnit.Pixel);
         labelFont = new(LaneNumberFontFamily, 36, FontStyle.Bold, GraphicsUnit.Pixel);
         laneFont = new Font(LaneNumberFontFamily, 36, FontStyle.Bold, GraphicsUnit.Pixel);
-        // Sample values for preview mode, indexed by lane. They cover at most ten lanes, so
-        // preview with LaneCount above 10 indexes past the end.
+        // Sample values for preview mode, indexed by lane, one for each of the twelve lanes.
         _dummyTimes = new()
         {
             "1:53.07",
@@ -122,7 +121,9 @@ internal class NdiRenderer : BindableBase
             "1:53.27",
             "1:50.93",
             "1:52.99",
-            "1:51.15"
+            "1:51.15",
+            "1:54.02",
+            "1:53.61"
         };
         _dummySplitTimes = new()
         {
@@ -135,7 +136,9 @@ internal class NdiRenderer : BindableBase
             "24.99",
             "25.67",
             "26.62",
-            "25.87"
+            "25.87",
+            "27.14",
+            "26.80"
         };
         _dummyPlaces = new()
         {
@@ -148,7 +151,9 @@ internal class NdiRenderer : BindableBase
             "10",
             "2",
             "6",
-            "4"
+            "4",
+            "12",
+            "11"
         };
         
         _eventAggregator = eventAggregator;
@@ -238,7 +243,8 @@ internal class NdiRenderer : BindableBase
 
         set
         {
-            SetProperty(ref _streamName, value);
+            Settings.StreamName = value;
+            RaisePropertyChanged();
         }
     }
 
@@ -354,7 +360,8 @@ internal class NdiRenderer : BindableBase
     /// stopped and started again. The bitmap is built over videoFrame.BufferPtr, so every draw call
     /// writes straight into the buffer that Send transmits. The using blocks dispose in reverse
     /// order: Graphics first, then the bitmap, then the frame that owns its memory, then the
-    /// sender. Any exception thrown in here ends the loop and faults _renderingTask.
+    /// sender. Any exception thrown in here ends the loop and faults _renderingTask, which logs it
+    /// and clears IsRendering.
     /// </summary>
     private void Render()
     {
@@ -602,6 +609,11 @@ internal class NdiRenderer : BindableBase
            _stopping      = false;
            IsRendering    = true;
            _renderingTask = Task.Run((Action)Render);
+           _renderingTask.ContinueWith(t =>
+           {
+               _logger.LogError(t.Exception, "Rendering stopped");
+               IsRendering = false;
+           }, TaskContinuationOptions.OnlyOnFaulted);
        }));
     }
 
@@ -724,8 +736,9 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private void RenderDivingAwardsAndResults(Graphics graphics)
     {
-        var diverNameFont   = new Font(new FontFamily("Calibri"), 54, FontStyle.Bold, GraphicsUnit.Pixel);
+        using var diverNameFont = new Font(NameFontFamily, 54, FontStyle.Bold, GraphicsUnit.Pixel);
         PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
+        if (_dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
        graphics.FillRectangle(new SolidBrush(Settings.DivingAwardsBodyBackground ?? Color.FromArgb(6, 67, 140)), 95, 826, 1730,200);
         graphics.FillRectangle(new SolidBrush(Settings.DivingAwardsHeaderBackground ?? Color.FromArgb(10, 112, 236)), 95, 826, 1730,66);
         SolidBrush textBrush     = new(Settings.DivingAwardsHeaderText ?? Color.White);
@@ -738,17 +751,18 @@ internal class NdiRenderer : BindableBase
         var diverNumberValue = AdjustingLanes ? "#7" : "#" + _dataStore.InputData[poolAndtimer].DivingData.CurrentDiverNumber;
         graphics.DrawString(diverNumberValue, diverNameFont, textBrush,
                             new RectangleF(105, top, 110, 66), textFormat);
+        string diverName;
         if (AdjustingLanes)
         {
-            StringHelpers.GetDisplayName("Lastname", "Firstname", Settings.NameFormat,
+            diverName = StringHelpers.GetDisplayName("Lastname", "Firstname", Settings.NameFormat,
                                          Settings.NameCasing);
         }
         else
         {
-            StringHelpers.GetDisplayName(_dataStore.InputData[poolAndtimer].DivingData.CurrentDiverName, string.Empty, Settings.NameFormat,
+            diverName = StringHelpers.GetDisplayName(_dataStore.InputData[poolAndtimer].DivingData.CurrentDiverName, string.Empty, Settings.NameFormat,
                                          Settings.NameCasing);
         }
-        graphics.DrawString(AdjustingLanes ? "DIVER NAME" : _dataStore.InputData[poolAndtimer].DivingData.CurrentDiverName, diverNameFont, textBrush,
+        graphics.DrawString(diverName, diverNameFont, textBrush,
                             new PointF(215, top));
         
         graphics.DrawString(AdjustingLanes ? "TEAM" : _dataStore.InputData[poolAndtimer].DivingData.CurrentDiverTeam, diverNameFont, textBrush,
@@ -910,12 +924,12 @@ internal class NdiRenderer : BindableBase
     private void DrawLaneOntoPool(Graphics graphics, int laneNumber)
     {
         PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
-        // Rows outside 1..LaneCount are skipped, as are rows beyond the lane data received so far.
-        if (laneNumber < 1 || laneNumber > Settings.LaneCount ||
-            laneNumber > _dataStore.InputData[poolAndtimer].SwimmingData.Lanes.Count) return;
+        // Rows outside 1..LaneCount are skipped, as are rows whose lane lies beyond the lane data.
+        if (laneNumber < 1 || laneNumber > Settings.LaneCount) return;
         // With LaneOneOnBottom the data order is reversed. With 8 lanes, row 1 (the top row) shows
         // data index 7 (lane 8), and row 8 shows index 0.
         var laneIndex = Settings.LaneOneOnBottom ? Settings.LaneCount - laneNumber : laneNumber - 1;
+        if (laneIndex >= _dataStore.InputData[poolAndtimer].SwimmingData.Lanes.Count) return;
         LaneDataForOverlay laneData = _dataStore.InputData[poolAndtimer].SwimmingData.Lanes[laneIndex];
 
         // Outside preview mode, lanes that are Clear or None draw nothing. This includes
@@ -961,7 +975,9 @@ internal class NdiRenderer : BindableBase
         _animationPixelsPerFrame = 125;
         // Advances this lane's slide by one frame. The state lives on the lane data, so each lane
         // animates on its own. The offset drawn this frame is the one from before the step. Once
-        // the direction is None, left stays 0.
+        // the direction is None, left stays 0. The lane is locked so that a lane update on another
+        // thread does not interleave with the step.
+        lock (laneData)
         switch (laneData.TransitionDirection)
         {
             // Starts at 1920 (set when the start list is shown). The offsets drawn are 1920, 1795
@@ -1025,7 +1041,7 @@ internal class NdiRenderer : BindableBase
         // the order GraphicsPath.Warp expects for a four-point perspective warp.
         PointF[] currentWarpPolygon = Settings.FromRightSide ? GetWarpGeometryRight() : GetWarpGeometryLeft();
 
-        GraphicsPath path = new();
+        using GraphicsPath path = new();
 
         // Warp transforms every point already in the path. The path is reset before each new
         // shape, so nothing is warped twice.
@@ -1066,7 +1082,8 @@ internal class NdiRenderer : BindableBase
         // Example: a 60-high lane, a 120-wide box and a 200-wide measure give 0.6, so size 36. An
         // empty string measures zero wide, the float ratio becomes infinity, and the clamp turns
         // it into 1.5.
-        var d = graphics.MeasureString(drawNumberOrLanes, new Font(LaneNumberFontFamily, laneHeight * .9f, FontStyle.Bold));
+        using var numberFont = new Font(LaneNumberFontFamily, laneHeight * .9f, FontStyle.Bold);
+        var d = graphics.MeasureString(drawNumberOrLanes, numberFont);
         var multipler = laneNumberRect.Width / d.Width;
         multipler = Math.Clamp(multipler, 0.5f, 1.5f);
         if (multipler < .8)
@@ -1107,8 +1124,9 @@ internal class NdiRenderer : BindableBase
 
         // Team text uses the same fit rule, but the cut-off is 1. A ratio below it gives
         // laneHeight/1.2 times the ratio, and anything else gives laneHeight/1.5.
+        using var teamFont = new Font(LaneNumberFontFamily, laneHeight / 1.5f);
         var    size4 =
-            graphics.MeasureString(teamLaneNumberToDisplay, new Font(LaneNumberFontFamily, laneHeight / 1.5f));
+            graphics.MeasureString(teamLaneNumberToDisplay, teamFont);
         float multiplier = teamLaneRect.Width / size4.Width;
         multiplier = Math.Clamp(multiplier, 0.5f, 1.5f);
         if (multiplier < 1)
@@ -1148,7 +1166,8 @@ internal class NdiRenderer : BindableBase
 
             path.Reset();
             var timeToDisplay = AdjustingLanes ? "00:00.00" : laneData.Time?.Trim() ?? string.Empty;
-            var size = graphics.MeasureString(timeToDisplay, new Font(LaneNumberFontFamily, laneHeight / 1.5f, FontStyle.Bold));
+            using var timeFont = new Font(LaneNumberFontFamily, laneHeight / 1.5f, FontStyle.Bold);
+            var size = graphics.MeasureString(timeToDisplay, timeFont);
             multiplier = timeLaneRect.Width / size.Width;
             multiplier = Math.Clamp(multiplier, 0.5f, 1.5f);
             if (multiplier < 1)
@@ -1187,7 +1206,7 @@ internal class NdiRenderer : BindableBase
         }
         else
         {
-            var brush = Settings.FromRightSide
+            using var brush = Settings.FromRightSide
                             ? GetLaneNameBackgroundBrushRight(path,
                                                               Settings.SwimmingHighDefTeamAndAthleteBackground ?? Color.DodgerBlue, laneNumber)
                             : GetLaneNameBackgroundBrushLeft(path,
@@ -1199,8 +1218,9 @@ internal class NdiRenderer : BindableBase
 
 
         path.Reset();
+        using var nameFont = new Font(NameFontFamily, laneHeight / 1.5f, FontStyle.Bold);
         var    size1 =
-            graphics.MeasureString(displayName, new Font(NameFontFamily, laneHeight / 1.5f, FontStyle.Bold));
+            graphics.MeasureString(displayName, nameFont);
         multiplier = nameLaneRect.Width / size1.Width;
         multiplier = Math.Clamp(multiplier, 0.5f, 1.5f);
         if (multiplier < 1)
@@ -1391,13 +1411,13 @@ internal class NdiRenderer : BindableBase
 
     /// <summary>
     /// Gradient for the name box. Alpha 200 at the focus fades to alpha 0 at the path edge. The
-    /// focus is centred at x = 0 and at half the path's bounding height.
+    /// focus is centred at x = 0 and halfway down the path's bounds.
     /// </summary>
     private PathGradientBrush GetLaneNameBackgroundBrushLeft(GraphicsPath path, Color color, int laneNumber)
     {
         PathGradientBrush pthGrBrush = new(path);
 
-        pthGrBrush.CenterPoint = new(0, path.GetBounds().Height / 2);
+        pthGrBrush.CenterPoint = new(0, path.GetBounds().Top + path.GetBounds().Height / 2);
 
         // The focus width grows for lanes further up. With 8 lanes, lane 1 gives 7*0.009 + 0.9 =
         // 0.963 and lane 8 gives 0.9.
@@ -1414,7 +1434,7 @@ internal class NdiRenderer : BindableBase
     {
         PathGradientBrush pthGrBrush = new(path);
 
-        pthGrBrush.CenterPoint = new(path.GetBounds().Right, path.GetBounds().Height / 2);
+        pthGrBrush.CenterPoint = new(path.GetBounds().Right, path.GetBounds().Top + path.GetBounds().Height / 2);
 
         // From the right side, the focus is fixed at half the width and centred on the path's
         // right edge.
@@ -1512,27 +1532,42 @@ internal class NdiRenderer : BindableBase
         laneData.LastTimeShown = laneData.Time;
         // When the finish is armed, a time after 1 length or after an even number of lengths
         // counts as the finish. Example: 1, 2 and 4 lengths give Finish, while 3 gives a split.
+        // The lane is locked while its state changes, as the render thread locks it for each
+        // animation step.
         if(laneData.IsFinishArmed && (laneData.LengthsCompletedNumber == 1 || laneData.LengthsCompletedNumber % 2 == 0))
         {
-            laneData.LaneRenderingState = LaneRenderingState.Finish;
-            laneData.TransitionDirection = TransitionDirection.AwayFromBlocksStop;
-            // A finish slides in from the left and stays until the lane state changes.
-            laneData.TransitionOffsetX = -hiDefWidth;
+            lock (laneData)
+            {
+                laneData.LaneRenderingState = LaneRenderingState.Finish;
+                laneData.TransitionDirection = TransitionDirection.AwayFromBlocksStop;
+                // A finish slides in from the left and stays until the lane state changes.
+                laneData.TransitionOffsetX = -hiDefWidth;
+            }
         }
         else 
         {
+            var splitTime = laneData.LastTimeShown;
+            lock (laneData)
+            {
+                laneData.LaneRenderingState   = LaneRenderingState.Split;
+                laneData.TransitionDirection = TransitionDirection.AwayFromBlocksStop;
+                laneData.TransitionOffsetX   = -hiDefWidth;
+            }
 
-            laneData.LaneRenderingState   = LaneRenderingState.Split;
-            laneData.TransitionDirection = TransitionDirection.AwayFromBlocksStop;
-            laneData.TransitionOffsetX   = -hiDefWidth;
             // The split stays in place for SplitHoldTime. After that the lane slides out to the
-            // right and is cleared when the slide completes. The state set after the wait replaces
-            // whatever state the lane has at that moment.
+            // right and is cleared when the slide completes, unless a finish, a later split or a
+            // new start list has taken its place in the meantime. A reset only empties
+            // LastTimeShown.
             await Task.Delay(Settings.SplitHoldTime);
-            _logger.LogTrace("{0} Clearing", laneData.RealLaneNumber);
-            laneData.LaneRenderingState   = LaneRenderingState.ClearingSplit;
-            laneData.TransitionDirection = TransitionDirection.AwayFromBlocksVanish;
-            laneData.TransitionOffsetX   = 0;
+            lock (laneData)
+            {
+                if (laneData.LaneRenderingState != LaneRenderingState.Split ||
+                    (laneData.LastTimeShown != splitTime && laneData.LastTimeShown != string.Empty)) return;
+                _logger.LogTrace("{0} Clearing", laneData.RealLaneNumber);
+                laneData.LaneRenderingState   = LaneRenderingState.ClearingSplit;
+                laneData.TransitionDirection = TransitionDirection.AwayFromBlocksVanish;
+                laneData.TransitionOffsetX   = 0;
+            }
         }
     }
 
@@ -1558,7 +1593,7 @@ internal class NdiRenderer : BindableBase
         // The clip is saved and restored around the lanes so that the header boxes drawn
         // afterwards are not cut to the pool shape.
         var graphicsState = graphics.Save();
-        GraphicsPath path = new();
+        using GraphicsPath path = new();
         if (Settings.FromRightSide)
         {
             path.AddPolygon(GetClipGeometryRight());
@@ -1589,7 +1624,7 @@ internal class NdiRenderer : BindableBase
         Pen innerPen = new(new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeText ?? Color.White), 3) { Alignment = PenAlignment.Inset };
         graphics.DrawRectangle(innerPen.WithOpacity(90), 20, 20, teamWidth, 95);
 
-        Font labelFontToRender = new(LaneNumberFontFamily, 35, FontStyle.Bold);
+        using Font labelFontToRender = new(LaneNumberFontFamily, 35, FontStyle.Bold);
         var eventForDisplay = string.IsNullOrWhiteSpace(Settings.EventTranslation) ? "Event:" : Settings.EventTranslation + ":";
         var heatForDisplay = string.IsNullOrWhiteSpace(Settings.HeatTranslation) ? "Heat:" : Settings.HeatTranslation + ":";
         graphics.DrawString(eventForDisplay, labelFontToRender,
@@ -1599,7 +1634,7 @@ internal class NdiRenderer : BindableBase
                             new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeText ?? Color.White), new RectangleF(20, 70, 200, 50),
                             LeftStringFormat);
 
-        var valueFontToRender = new Font(LaneNumberFontFamily, 35);
+        using var valueFontToRender = new Font(LaneNumberFontFamily, 35);
         graphics.DrawString(_dataStore.InputData[poolAndtimer].SwimmingData.EventNumber.ToString(), valueFontToRender,
                             new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeText ?? Color.White), new RectangleF(120, 20, 150, 50),
                             RightStringFormat);
@@ -1612,7 +1647,7 @@ internal class NdiRenderer : BindableBase
         graphics.DrawRectangle(innerPen.WithOpacity(90), 1600, 20, 300, 95);
 
         var eventTitle = AdjustingLanes ? "200 METER FREESTYLE" : _dataStore.InputData[poolAndtimer].SwimmingData.EventTitle;
-        Font eventTitleFont = new(LaneNumberFontFamily, 20, FontStyle.Bold);
+        using Font eventTitleFont = new(LaneNumberFontFamily, 20, FontStyle.Bold);
         SizeF customSize = graphics.MeasureString(eventTitle, eventTitleFont);
         // Fits the title to the 300-wide strip. Example: a title 400 wide gives 0.75, so size 15.
         // An empty title measures zero wide, the ratio becomes infinity, the clamp gives 1.5, and
@@ -1647,8 +1682,8 @@ internal class NdiRenderer : BindableBase
     /// <summary>
     /// Runs on a background thread. On Running it waits StartListHoldTime, then sends every lane
     /// off toward the blocks, and the lanes become Clear once they pass -1920. The race state
-    /// changes to RaceRunning only after the wait. Reset only records the state and leaves the
-    /// lanes as they are.
+    /// changes to RaceRunning only after the wait, and not at all when a reset or a new event or
+    /// heat came during it. Reset only records the state and leaves the lanes as they are.
     /// </summary>
     private async void RunningStateChanged(RunningStateChangedEventArgs obj)
     {
@@ -1657,7 +1692,10 @@ internal class NdiRenderer : BindableBase
         switch (obj.RaceRunningState)
         {
             case RaceRunningState.Running:
+                var swimming = _dataStore.InputData[poolAndtimer].SwimmingData;
+                var eventAndHeat = (swimming.EventNumber, swimming.HeatNumber);
                 await Task.Delay(Settings.StartListHoldTime);
+                if (swimming.RunningState != RaceRunningState.Running || (swimming.EventNumber, swimming.HeatNumber) != eventAndHeat) break;
                 _logger.LogInformation("Clearing Start List");
                 _dataStore.InputData[poolAndtimer].SwimmingData.CurrentRaceRenderingState = RaceRenderingState.RaceRunning;
                 _dataStore.InputData[poolAndtimer].SwimmingData.Lanes.ForEach(l =>
@@ -1691,6 +1729,8 @@ internal class NdiRenderer : BindableBase
         
         // Timer number 0 is read as timer 1.
         PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber == 0 ? 1 : Settings.TimerNumber);
+        // Outside preview, nothing is drawn when this pool and timer has no data.
+        if (!AdjustingLanes && _dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
         StringFormat centerCenterStringFormat = new()
                                        {
                                            Alignment = StringAlignment.Center,
@@ -1816,6 +1856,7 @@ internal class NdiRenderer : BindableBase
     private void RenderPoloBar(Graphics graphics)
     {
         PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
+        if (_dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
         using Font valueFont = new(new FontFamily("Calibri"), 54, FontStyle.Bold, GraphicsUnit.Pixel);
         using Font smallerValueFont = new(new FontFamily("Calibri"), 45, FontStyle.Bold, GraphicsUnit.Pixel);
         int barTop;

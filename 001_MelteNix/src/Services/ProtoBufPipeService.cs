@@ -85,6 +85,8 @@ namespace MelteNix.Services
                     finally
                     {
                         _pipeCancellationTokenSource.Dispose();
+                        // A second close then only logs, as one before any open does.
+                        _pipeCancellationTokenSource = null;
                     }
                 }
 
@@ -194,8 +196,10 @@ namespace MelteNix.Services
                     _logger.LogTrace(@"Pipe Canceled");
                     return Task.CompletedTask;
                 }
-                catch (MissingMethodException)
-                {}
+                catch (MissingMethodException e)
+                {
+                    _logger.LogError(e, InputName + @": Unreadable message");
+                }
                 
 
                 // A null message comes from end of stream or from a swallowed disposed, I/O or

@@ -161,7 +161,8 @@ internal class RendererViewModel : ViewModelBase
     /// <summary>
     /// Scales the output frame and the lane offsets only for the InLanes scoreboard; other
     /// scoreboard types keep their frame size. At startup the saved offsets already match the saved
-    /// quality, so they are not rescaled.
+    /// quality, so they are not rescaled. Offsets are halved only when the frame halves and doubled
+    /// only when it doubles, so a quality change made under another scoreboard type moves nothing.
     /// </summary>
     private void AdjustRendererForQuality(bool atStartup)
     {
@@ -170,11 +171,12 @@ internal class RendererViewModel : ViewModelBase
             return;
         }
 
+        var halfFrame = Renderer.FullFrameWidth == 960;
         if (Renderer.Settings.UseLowQuality)
         {
             Renderer.FullFrameWidth = 960;
             Renderer.FullFrameHeight = 540;
-            if (atStartup == false)
+            if (atStartup == false && !halfFrame)
             {
                 // Halving keeps the lane overlay in the same place on the smaller frame, e.g. an X
                 // offset of 400 at 1920 wide becomes 200 at 960 wide.
@@ -190,7 +192,7 @@ internal class RendererViewModel : ViewModelBase
         {
             Renderer.FullFrameWidth = 1920;
             Renderer.FullFrameHeight = 1080;
-            if (atStartup == false)
+            if (atStartup == false && halfFrame)
             {
                 // Doubling reverses the halving when the frame goes back to 1920x1080.
                 Renderer.Settings.LanesTopOffsetX *= 2;
