@@ -12,7 +12,7 @@ namespace MelteNix.Helpers;
 
 public class HttpClientFileDownloader : IUpdateDownloader, IDisposable
 {
-    private CancellationTokenSource _welvanix;
+    private CancellationTokenSource _cancellationTokenSource;
     private readonly HttpClient _httpClient;
     
     public bool IsDownloading { get; private set; }
@@ -24,14 +24,14 @@ public class HttpClientFileDownloader : IUpdateDownloader, IDisposable
     public HttpClientFileDownloader()
     {
         _httpClient = new HttpClient();
-        _welvanix = new CancellationTokenSource();
+        _cancellationTokenSource = new CancellationTokenSource();
     }
 
     public void CancelDownload()
     {
         // The token is shared by every download from this instance. Once set, it stays cancelled
         // until a download that it ended has finished.
-        _welvanix.Cancel();
+        _cancellationTokenSource.Cancel();
     }
 
     private bool disposedValue;
@@ -71,22 +71,22 @@ public class HttpClientFileDownloader : IUpdateDownloader, IDisposable
                 // Progress is created on a thread-pool thread, so its handler runs on the pool,
                 // not the UI thread.
                 IProgress<(long BytesRead, long TotalBytes)> progress = new Progress<(long BytesRead, long TotalBytes)>(ProgressHandler);
-                await _httpClient.DownloadFileAsync(uri, downloadFilePath, progress, _welvanix.Token);
+                await _httpClient.DownloadFileAsync(uri, downloadFilePath, progress, _cancellationTokenSource.Token);
             }
             catch(Exception e) {
                 // Returning here keeps the completion event to exactly one per download.
-                DownloadFileCompleted?.Invoke(null, new AsyncCompletedEventArgs(e, _welvanix.Token.IsCancellationRequested, null));
+                DownloadFileCompleted?.Invoke(null, new AsyncCompletedEventArgs(e, _cancellationTokenSource.Token.IsCancellationRequested, null));
                 return;
             }
             finally {
                 // This is cleared before either completion event fires.
                 IsDownloading = false;
                 // A cancelled token is replaced here, so the next download can run.
-                if (_welvanix.IsCancellationRequested)
-                    _welvanix = new CancellationTokenSource();
+                if (_cancellationTokenSource.IsCancellationRequested)
+                    _cancellationTokenSource = new CancellationTokenSource();
             }
             
-            DownloadFileCompleted?.Invoke(null, new AsyncCompletedEventArgs(null, _welvanix.Token.IsCancellationRequested, null));
+            DownloadFileCompleted?.Invoke(null, new AsyncCompletedEventArgs(null, _cancellationTokenSource.Token.IsCancellationRequested, null));
         } );
     }
 
@@ -96,7 +96,7 @@ public class HttpClientFileDownloader : IUpdateDownloader, IDisposable
     private void ProgressHandler((long BytesRead, long TotalBytes) obj)
     {
         // totalbytes must be != 0 - but for some reason it sometimes is?!
-        int progressPercentage = (int)((double)obj.BytesRead / (double)obj.TotalBytes * 100);
+        int progressPercentage = (int)((double)obj.BytesRead / obj.TotalBytes * 100);
         DownloadProgressChanged?.Invoke(this, new NetSparkleUpdater.Events.ItemDownloadProgressEventArgs(progressPercentage, null, obj.BytesRead, obj.TotalBytes));
     }
 

@@ -6,7 +6,7 @@ namespace MelteNix.Models;
 
 internal class SwimmingData
 {
-    public const int NaxLanes = 12;
+    public const int MaxLanes = 12;
 
     public RaceRenderingState CurrentRaceRenderingState { get; set; }
     public int EventNumber { get; set; }
@@ -21,9 +21,9 @@ internal class SwimmingData
     public SwimmingData()
     {
         Lanes = new List<LaneDataForOverlay>();
-        // One lane entry per physical lane, numbered 1 to NaxLanes, so Lanes[i] always holds lane
+        // One lane entry per physical lane, numbered 1 to MaxLanes, so Lanes[i] always holds lane
         // i + 1 and the list starts at a fixed length of 12.
-        for (int laneNumber = 1; laneNumber <= NaxLanes; laneNumber++)
+        for (int laneNumber = 1; laneNumber <= MaxLanes; laneNumber++)
             Lanes.Add(new LaneDataForOverlay() { RealLaneNumber = laneNumber });
     }
 }

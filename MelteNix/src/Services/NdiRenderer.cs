@@ -47,7 +47,7 @@ internal class NdiRenderer : BindableBase
     private const int sidebarFrameWidth = 480;
 
     private static readonly DataStoreService _dataStore;
-    private static readonly EnumDisplayer ScorebaordTypeDisplayer;
+    private static readonly EnumDisplayer ScoreboardTypeDisplayer;
     private static readonly EnumDisplayer SportTypeDisplayer;
 
     private readonly IEventAggregator _eventAggregator;
@@ -223,7 +223,7 @@ internal class NdiRenderer : BindableBase
                         Trimming = StringTrimming.Character
                     };
         TimeFontFamily = new("Calibri");
-        ScorebaordTypeDisplayer = new(typeof(ScoreboardType));
+        ScoreboardTypeDisplayer = new(typeof(ScoreboardType));
         SportTypeDisplayer = new(typeof(CurrentSport));
         _dataStore = ContainerLocator.Container.Resolve<DataStoreService>();
     }
@@ -272,7 +272,7 @@ internal class NdiRenderer : BindableBase
     {
         return $"SCBD #{Settings.Index} - " +
                $"{SportTypeDisplayer.Convert(Settings.Sport, null, null, null)} " +
-               $"{ScorebaordTypeDisplayer.Convert(Settings.ScoreboardType, null, null, null)}";
+               $"{ScoreboardTypeDisplayer.Convert(Settings.ScoreboardType, null, null, null)}";
     }
 
     private static void DrawOutlinedLine(Graphics    graphics, PointF start, PointF end, Brush fill,
@@ -454,8 +454,8 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private void RenderFloating(Graphics graphics)
     {
-        PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
-        if (_dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
+        PoolAndTimer poolAndTimer = new(Settings.PoolId, Settings.TimerNumber);
+        if (_dataStore?.InputData?.ContainsKey(poolAndTimer) != true) return;
         StringFormat titleStringFormat = new()
                                          {
                                              Alignment = StringAlignment.Center,
@@ -469,7 +469,7 @@ internal class NdiRenderer : BindableBase
         RectangleF titleRectangle = new(0, 0, hiDefWidth / 2.0f, (float)Math.Ceiling(customMeasure.Height));
         graphics.FillRectangle(new SolidBrush(Settings.SwimmingBasicHeaderBackground ?? Color.White), titleRectangle);
         string meetTitle = AdjustingLanes ? "CHAMPIONSHIP MEET" 
-                                          : (_dataStore.InputData[poolAndtimer].SwimmingData.MeetTitle?.ToUpperInvariant() ?? string.Empty);
+                                          : (_dataStore.InputData[poolAndTimer].SwimmingData.MeetTitle?.ToUpperInvariant() ?? string.Empty);
         graphics.DrawString(meetTitle, _titleFontFloat,
                             new SolidBrush(Settings.SwimmingBasicHeaderText ?? Color.FromArgb(10, 112, 236)),
                             titleRectangle, titleStringFormat);
@@ -480,7 +480,7 @@ internal class NdiRenderer : BindableBase
                                new RectangleF(0,
                                    titleRectangle.Height, hiDefWidth / 2.0f, 130 - titleRectangle.Height));
         string eventTitle = AdjustingLanes ? "200 METER FREESTYLE" 
-                                           : (_dataStore.InputData[poolAndtimer].SwimmingData.EventTitle?.ToUpperInvariant() ?? string.Empty);
+                                           : (_dataStore.InputData[poolAndTimer].SwimmingData.EventTitle?.ToUpperInvariant() ?? string.Empty);
         graphics.DrawString(eventTitle, _eventTitleFontFloat,
                             new SolidBrush(Settings.SwimmingBasicSubHeaderText ?? Color.White),
                             new RectangleF(0, customMeasure.Height * 0.95f, hiDefWidth / 2.0f, 36), titleStringFormat);
@@ -492,26 +492,26 @@ internal class NdiRenderer : BindableBase
         string eventForDisplay = string.IsNullOrWhiteSpace(Settings.EventTranslation) ? "Event:" : Settings.EventTranslation + ":";
         string heatForDisplay = string.IsNullOrWhiteSpace(Settings.HeatTranslation) ? "Heat:" : Settings.HeatTranslation + ":";
         
-        var customSize = graphics.MeasureString(eventForDisplay, labelFont);
-        var customSize2 = graphics.MeasureString(heatForDisplay, labelFont);
+        var eventLabelSize = graphics.MeasureString(eventForDisplay, labelFont);
+        var heatLabelSize = graphics.MeasureString(heatForDisplay, labelFont);
         graphics.DrawString(eventForDisplay, labelFont,
                             new SolidBrush(Settings.SwimmingBasicSubHeaderText ?? Color.White), new RectangleF(0, 90, 200, 36),
                             titleStringFormat);
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].SwimmingData.EventNumber.ToString(CultureInfo.InvariantCulture),
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].SwimmingData.EventNumber.ToString(CultureInfo.InvariantCulture),
                             dataFont,
                             new SolidBrush(Settings.SwimmingBasicSubHeaderText ?? Color.White),
-                            new RectangleF(customSize.Width + 4, 90, 200, 36), titleStringFormat);
+                            new RectangleF(eventLabelSize.Width + 4, 90, 200, 36), titleStringFormat);
         graphics.DrawString(heatForDisplay, labelFont,
                             new SolidBrush(Settings.SwimmingBasicSubHeaderText ?? Color.White), new RectangleF(200, 90, 200, 36),
                             titleStringFormat);
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].SwimmingData.HeatNumber.ToString(CultureInfo.InvariantCulture),
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].SwimmingData.HeatNumber.ToString(CultureInfo.InvariantCulture),
                             dataFont,
                             new SolidBrush(Settings.SwimmingBasicSubHeaderText ?? Color.White),
-                            new RectangleF(200 + customSize2.Width + 4, 90, 200, 36), titleStringFormat);
+                            new RectangleF(200 + heatLabelSize.Width + 4, 90, 200, 36), titleStringFormat);
 
         // The running time is right-aligned in x = 760..960, against the right edge of the panel.
         titleStringFormat.Alignment = StringAlignment.Far;
-        var time = AdjustingLanes ? "1:56.4" :_dataStore.InputData[poolAndtimer].SwimmingData.RunningTime;
+        var time = AdjustingLanes ? "1:56.4" :_dataStore.InputData[poolAndTimer].SwimmingData.RunningTime;
         graphics.DrawString(time, labelFont,
                             new SolidBrush(Settings.SwimmingBasicSubHeaderText ?? Color.White),
                             new RectangleF(760, 90, 200, 36), titleStringFormat);
@@ -544,7 +544,7 @@ internal class NdiRenderer : BindableBase
                 textBrush = new(Settings.SwimmingBasicOddLaneText ?? Color.White);
             }
             
-            LaneDataForOverlay laneData = _dataStore.InputData[poolAndtimer].SwimmingData.Lanes[i - 1];
+            LaneDataForOverlay laneData = _dataStore.InputData[poolAndTimer].SwimmingData.Lanes[i - 1];
             var athleteName = AdjustingLanes ? StringHelpers.GetDisplayName("Lastname", "Firstname", Settings.NameFormat, Settings.NameCasing) : StringHelpers.GetDisplayName(laneData.LastName, laneData.FirstName, Settings.NameFormat, Settings.NameCasing);
             // The row background is always drawn, but the text only appears when the lane has a
             // display number or preview is on.
@@ -638,11 +638,11 @@ internal class NdiRenderer : BindableBase
 
     private void DivingDataChanged(DivingDataChangedEventArgs obj)
     {
-        PoolAndTimer poolAndtimer = new(obj.PoolId, obj.TimerNumber);
-        if (!_dataStore.InputData.ContainsKey(poolAndtimer)) return;
+        PoolAndTimer poolAndTimer = new(obj.PoolId, obj.TimerNumber);
+        if (!_dataStore.InputData.ContainsKey(poolAndTimer)) return;
         if (!_dataStore.DataSettled) return;
         
-        _ = _dataStore.InputData[poolAndtimer].DivingData.IsScoreData;
+        _ = _dataStore.InputData[poolAndTimer].DivingData.IsScoreData;
     }
 
     /// <summary>
@@ -651,8 +651,8 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private void RenderDivingLeaderboard(Graphics graphics)
     {
-        PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
-        if (_dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
+        PoolAndTimer poolAndTimer = new(Settings.PoolId, Settings.TimerNumber);
+        if (_dataStore?.InputData?.ContainsKey(poolAndTimer) != true) return;
         StringFormat titleStringFormat = new()
                                          {
                                              Alignment = StringAlignment.Center,
@@ -666,7 +666,7 @@ internal class NdiRenderer : BindableBase
         headerHeight += customMeasure.Height;
         graphics.FillRectangle(new SolidBrush(Settings.DivingLeaderboardHeaderBackground ?? Color.FromArgb(10, 112, 236)),
                                titleRectangle);
-        graphics.DrawString(AdjustingLanes ? "WOMEN'S PLATFORM FINALS" : _dataStore.InputData[poolAndtimer].DivingData.EventTitle?.ToUpperInvariant() ?? string.Empty, _titleFontFloat,
+        graphics.DrawString(AdjustingLanes ? "WOMEN'S PLATFORM FINALS" : _dataStore.InputData[poolAndTimer].DivingData.EventTitle?.ToUpperInvariant() ?? string.Empty, _titleFontFloat,
                             new SolidBrush(Settings.DivingLeaderboardHeaderText ?? Color.White), titleRectangle, titleStringFormat);
         customMeasure = graphics.MeasureString("Current Standings", _eventTitleFontFloat);
         graphics.FillRectangle(new SolidBrush(Settings.DivingLeaderboardSubHeaderBackground ?? Color.White),
@@ -704,10 +704,10 @@ internal class NdiRenderer : BindableBase
             }
 
             if ((i - 1 >= 0 &&
-                 i - 1 < _dataStore.InputData[poolAndtimer].DivingData.Leaderboard.Count) || AdjustingLanes)
+                 i - 1 < _dataStore.InputData[poolAndTimer].DivingData.Leaderboard.Count) || AdjustingLanes)
             {
                 // Preview uses an empty entry together with the sample strings below.
-                LeaderboardDataForDisplay leaderboardData = AdjustingLanes ? new() : _dataStore.InputData[poolAndtimer].DivingData.Leaderboard[i - 1];
+                LeaderboardDataForDisplay leaderboardData = AdjustingLanes ? new() : _dataStore.InputData[poolAndTimer].DivingData.Leaderboard[i - 1];
                 if (!string.IsNullOrWhiteSpace(leaderboardData.Rank) || AdjustingLanes)
                 {
                     titleStringFormat.Alignment = StringAlignment.Near;
@@ -737,8 +737,8 @@ internal class NdiRenderer : BindableBase
     private void RenderDivingAwardsAndResults(Graphics graphics)
     {
         using var diverNameFont = new Font(NameFontFamily, 54, FontStyle.Bold, GraphicsUnit.Pixel);
-        PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
-        if (_dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
+        PoolAndTimer poolAndTimer = new(Settings.PoolId, Settings.TimerNumber);
+        if (_dataStore?.InputData?.ContainsKey(poolAndTimer) != true) return;
        graphics.FillRectangle(new SolidBrush(Settings.DivingAwardsBodyBackground ?? Color.FromArgb(6, 67, 140)), 95, 826, 1730,200);
         graphics.FillRectangle(new SolidBrush(Settings.DivingAwardsHeaderBackground ?? Color.FromArgb(10, 112, 236)), 95, 826, 1730,66);
         SolidBrush textBrush     = new(Settings.DivingAwardsHeaderText ?? Color.White);
@@ -748,7 +748,7 @@ internal class NdiRenderer : BindableBase
                                       LineAlignment = StringAlignment.Near
                                   };
         var top = 828;
-        var diverNumberValue = AdjustingLanes ? "#7" : "#" + _dataStore.InputData[poolAndtimer].DivingData.CurrentDiverNumber;
+        var diverNumberValue = AdjustingLanes ? "#7" : "#" + _dataStore.InputData[poolAndTimer].DivingData.CurrentDiverNumber;
         graphics.DrawString(diverNumberValue, diverNameFont, textBrush,
                             new RectangleF(105, top, 110, 66), textFormat);
         string diverName;
@@ -759,49 +759,49 @@ internal class NdiRenderer : BindableBase
         }
         else
         {
-            diverName = StringHelpers.GetDisplayName(_dataStore.InputData[poolAndtimer].DivingData.CurrentDiverName, string.Empty, Settings.NameFormat,
+            diverName = StringHelpers.GetDisplayName(_dataStore.InputData[poolAndTimer].DivingData.CurrentDiverName, string.Empty, Settings.NameFormat,
                                          Settings.NameCasing);
         }
         graphics.DrawString(diverName, diverNameFont, textBrush,
                             new PointF(215, top));
         
-        graphics.DrawString(AdjustingLanes ? "TEAM" : _dataStore.InputData[poolAndtimer].DivingData.CurrentDiverTeam, diverNameFont, textBrush,
+        graphics.DrawString(AdjustingLanes ? "TEAM" : _dataStore.InputData[poolAndTimer].DivingData.CurrentDiverTeam, diverNameFont, textBrush,
                             new PointF(1095, top));
 
         // Everything right-aligned from here on uses this format. Text drawn at a point ignores
         // it.
         textFormat.Alignment = StringAlignment.Far;
         textBrush            = new(Settings.DivingAwardsBodyText ?? Color.White);
-        if (!string.IsNullOrWhiteSpace(_dataStore.InputData[poolAndtimer].DivingData.CurrentDiverTotal) || AdjustingLanes)
+        if (!string.IsNullOrWhiteSpace(_dataStore.InputData[poolAndTimer].DivingData.CurrentDiverTotal) || AdjustingLanes)
         {
-            var totalValue = "TOTAL: " + (AdjustingLanes ? "147.95" : _dataStore.InputData[poolAndtimer].DivingData.CurrentDiverTotal);
+            var totalValue = "TOTAL: " + (AdjustingLanes ? "147.95" : _dataStore.InputData[poolAndTimer].DivingData.CurrentDiverTotal);
             graphics.DrawString(totalValue, diverNameFont,
                                 textBrush, new RectangleF(1325, top, 500, 66.666666666666671f), textFormat);
         }
 
-        var roundValue = AdjustingLanes ? "ROUND: 5 of 6" : "ROUND: " + _dataStore.InputData[poolAndtimer].DivingData.CurrentRound + " of " +
-                         _dataStore.InputData[poolAndtimer].DivingData.TotalRounds;
+        var roundValue = AdjustingLanes ? "ROUND: 5 of 6" : "ROUND: " + _dataStore.InputData[poolAndTimer].DivingData.CurrentRound + " of " +
+                         _dataStore.InputData[poolAndTimer].DivingData.TotalRounds;
         graphics.DrawString(roundValue, diverNameFont, textBrush,
                             new PointF(105, top + 66));
 
-        var diveValue = AdjustingLanes ? "DIVE: 5337D" : "DIVE: " + _dataStore.InputData[poolAndtimer].DivingData.DiveNumber;
+        var diveValue = AdjustingLanes ? "DIVE: 5337D" : "DIVE: " + _dataStore.InputData[poolAndTimer].DivingData.DiveNumber;
         graphics.DrawString(diveValue, diverNameFont, textBrush,
                             new PointF(945, top + 66));
 
-        var diffValue = AdjustingLanes ? "DIFF: 3.5" : "DIFF: " + _dataStore.InputData[poolAndtimer].DivingData.DegreeOfDifficulty;
+        var diffValue = AdjustingLanes ? "DIFF: 3.5" : "DIFF: " + _dataStore.InputData[poolAndTimer].DivingData.DegreeOfDifficulty;
         graphics.DrawString(diffValue, diverNameFont, textBrush,
                             new RectangleF(1325, top + 66, 500, 66.666666666666671f), textFormat);
 
         // The third row shows the dive description and previous rank for presentation data, or
         // when there is no total yet. Otherwise it shows the judges' awards and the score.
-        if (AdjustingLanes || _dataStore.InputData[poolAndtimer].DivingData.IsPresentationData ||
-            string.IsNullOrWhiteSpace(_dataStore.InputData[poolAndtimer].DivingData.CurrentDiverTotal))
+        if (AdjustingLanes || _dataStore.InputData[poolAndTimer].DivingData.IsPresentationData ||
+            string.IsNullOrWhiteSpace(_dataStore.InputData[poolAndTimer].DivingData.CurrentDiverTotal))
         {
-            graphics.DrawString(AdjustingLanes ? "REVERSE 1½ SOMERSAULTS 3½ TWISTS FREE" : _dataStore.InputData[poolAndtimer].DivingData.DiveDescription, diverNameFont, textBrush,
+            graphics.DrawString(AdjustingLanes ? "REVERSE 1½ SOMERSAULTS 3½ TWISTS FREE" : _dataStore.InputData[poolAndTimer].DivingData.DiveDescription, diverNameFont, textBrush,
                                 new PointF(105, top + 132));
-            if (!string.IsNullOrWhiteSpace(_dataStore.InputData[poolAndtimer].DivingData.PreviousRoundRank))
+            if (!string.IsNullOrWhiteSpace(_dataStore.InputData[poolAndTimer].DivingData.PreviousRoundRank))
             {
-                var prevRoundValue = "PREV. ROUND RANK: " + _dataStore.InputData[poolAndtimer].DivingData.PreviousRoundRank;
+                var prevRoundValue = "PREV. ROUND RANK: " + _dataStore.InputData[poolAndTimer].DivingData.PreviousRoundRank;
                 graphics.DrawString(prevRoundValue, diverNameFont,
                                     textBrush, new RectangleF(1125, top + 132, 700, 66.666666666666671f), textFormat);
             }
@@ -815,11 +815,11 @@ internal class NdiRenderer : BindableBase
                  index < 11;
                  index++)
                 if (index >= 0 &&
-                    index < _dataStore.InputData[poolAndtimer].DivingData.JudgesAwards.Count &&
-                    index < _dataStore.InputData[poolAndtimer].DivingData.JudgesCastOut.Count)
+                    index < _dataStore.InputData[poolAndTimer].DivingData.JudgesAwards.Count &&
+                    index < _dataStore.InputData[poolAndTimer].DivingData.JudgesCastOut.Count)
                 {
-                    var judgesAward   = _dataStore.InputData[poolAndtimer].DivingData.JudgesAwards[index];
-                    var isCastOutData = _dataStore.InputData[poolAndtimer].DivingData.JudgesCastOut[index];
+                    var judgesAward   = _dataStore.InputData[poolAndTimer].DivingData.JudgesAwards[index];
+                    var isCastOutData = _dataStore.InputData[poolAndTimer].DivingData.JudgesCastOut[index];
                     if (!string.IsNullOrWhiteSpace(judgesAward))
                     {
                         var customSize = graphics.MeasureString(judgesAward, diverNameFont,
@@ -835,7 +835,7 @@ internal class NdiRenderer : BindableBase
                     }
                 }
 
-            var scoreValue = "AWARD: " + _dataStore.InputData[poolAndtimer].DivingData.CurrentDiverScore;
+            var scoreValue = "AWARD: " + _dataStore.InputData[poolAndTimer].DivingData.CurrentDiverScore;
             graphics.DrawString(scoreValue, diverNameFont, textBrush,
                                 new RectangleF(1125, top + 132, 700, 66.666666666666671f), textFormat);
         }
@@ -923,14 +923,14 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private void DrawLaneOntoPool(Graphics graphics, int laneNumber)
     {
-        PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
+        PoolAndTimer poolAndTimer = new(Settings.PoolId, Settings.TimerNumber);
         // Rows outside 1..LaneCount are skipped, as are rows whose lane lies beyond the lane data.
         if (laneNumber < 1 || laneNumber > Settings.LaneCount) return;
         // With LaneOneOnBottom the data order is reversed. With 8 lanes, row 1 (the top row) shows
         // data index 7 (lane 8), and row 8 shows index 0.
         var laneIndex = Settings.LaneOneOnBottom ? Settings.LaneCount - laneNumber : laneNumber - 1;
-        if (laneIndex >= _dataStore.InputData[poolAndtimer].SwimmingData.Lanes.Count) return;
-        LaneDataForOverlay laneData = _dataStore.InputData[poolAndtimer].SwimmingData.Lanes[laneIndex];
+        if (laneIndex >= _dataStore.InputData[poolAndTimer].SwimmingData.Lanes.Count) return;
+        LaneDataForOverlay laneData = _dataStore.InputData[poolAndTimer].SwimmingData.Lanes[laneIndex];
 
         // Outside preview mode, lanes that are Clear or None draw nothing. This includes
         // lanes that finished a vanish animation on an earlier frame.
@@ -1083,14 +1083,14 @@ internal class NdiRenderer : BindableBase
         // empty string measures zero wide, the float ratio becomes infinity, and the clamp turns
         // it into 1.5.
         using var numberFont = new Font(LaneNumberFontFamily, laneHeight * .9f, FontStyle.Bold);
-        var d = graphics.MeasureString(drawNumberOrLanes, numberFont);
-        var multipler = laneNumberRect.Width / d.Width;
-        multipler = Math.Clamp(multipler, 0.5f, 1.5f);
-        if (multipler < .8)
+        var numberSize = graphics.MeasureString(drawNumberOrLanes, numberFont);
+        var numberMultiplier = laneNumberRect.Width / numberSize.Width;
+        numberMultiplier = Math.Clamp(numberMultiplier, 0.5f, 1.5f);
+        if (numberMultiplier < .8)
         {
             path.AddString(drawNumberOrLanes, LaneNumberFontFamily,
                            (int)FontStyle.Bold,
-                           laneHeight * multipler * 1f,
+                           laneHeight * numberMultiplier * 1f,
                            laneNumberRect, CenteredStringFormat);
         }
         else
@@ -1125,9 +1125,9 @@ internal class NdiRenderer : BindableBase
         // Team text uses the same fit rule, but the cut-off is 1. A ratio below it gives
         // laneHeight/1.2 times the ratio, and anything else gives laneHeight/1.5.
         using var teamFont = new Font(LaneNumberFontFamily, laneHeight / 1.5f);
-        var    size4 =
+        var    teamSize =
             graphics.MeasureString(teamLaneNumberToDisplay, teamFont);
-        float multiplier = teamLaneRect.Width / size4.Width;
+        float multiplier = teamLaneRect.Width / teamSize.Width;
         multiplier = Math.Clamp(multiplier, 0.5f, 1.5f);
         if (multiplier < 1)
         {
@@ -1219,9 +1219,9 @@ internal class NdiRenderer : BindableBase
 
         path.Reset();
         using var nameFont = new Font(NameFontFamily, laneHeight / 1.5f, FontStyle.Bold);
-        var    size1 =
+        var    nameSize =
             graphics.MeasureString(displayName, nameFont);
-        multiplier = nameLaneRect.Width / size1.Width;
+        multiplier = nameLaneRect.Width / nameSize.Width;
         multiplier = Math.Clamp(multiplier, 0.5f, 1.5f);
         if (multiplier < 1)
         {
@@ -1359,9 +1359,9 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private void EventHeatChanged(EventHeatChangedEventArgs obj)
     {
-        PoolAndTimer poolAndtimer = new(obj.PoolId, obj.TimerNumber);
-        if (!_dataStore.InputData.ContainsKey(poolAndtimer)) return;
-        switch (_dataStore.InputData[poolAndtimer].SwimmingData.CurrentRaceRenderingState)
+        PoolAndTimer poolAndTimer = new(obj.PoolId, obj.TimerNumber);
+        if (!_dataStore.InputData.ContainsKey(poolAndTimer)) return;
+        switch (_dataStore.InputData[poolAndTimer].SwimmingData.CurrentRaceRenderingState)
         {
             case RaceRenderingState.RaceRunning:
                 break;
@@ -1369,8 +1369,8 @@ internal class NdiRenderer : BindableBase
             case RaceRenderingState.RaceReset:
             default:
                 _logger.LogInformation("Showing Start List");
-                _dataStore.InputData[poolAndtimer].SwimmingData.CurrentRaceRenderingState = RaceRenderingState.StartList;
-                _dataStore.InputData[poolAndtimer].SwimmingData.Lanes.ForEach(l =>
+                _dataStore.InputData[poolAndTimer].SwimmingData.CurrentRaceRenderingState = RaceRenderingState.StartList;
+                _dataStore.InputData[poolAndTimer].SwimmingData.Lanes.ForEach(l =>
                                                                                               {
                                                                                                   l.LaneRenderingState           = LaneRenderingState.StartList;
                                                                                                   l.TransitionDirection = TransitionDirection.TowardBlocksStop;
@@ -1415,36 +1415,36 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private PathGradientBrush GetLaneNameBackgroundBrushLeft(GraphicsPath path, Color color, int laneNumber)
     {
-        PathGradientBrush pthGrBrush = new(path);
+        PathGradientBrush gradientBrush = new(path);
 
-        pthGrBrush.CenterPoint = new(0, path.GetBounds().Top + path.GetBounds().Height / 2);
+        gradientBrush.CenterPoint = new(0, path.GetBounds().Top + path.GetBounds().Height / 2);
 
         // The focus width grows for lanes further up. With 8 lanes, lane 1 gives 7*0.009 + 0.9 =
         // 0.963 and lane 8 gives 0.9.
-        pthGrBrush.FocusScales = new((Settings.LaneCount - laneNumber) * 0.009f + .9f, 1);
-        pthGrBrush.CenterColor = Color.FromArgb(200, color.R, color.G, color.B);
+        gradientBrush.FocusScales = new((Settings.LaneCount - laneNumber) * 0.009f + .9f, 1);
+        gradientBrush.CenterColor = Color.FromArgb(200, color.R, color.G, color.B);
         Color[] colors = { Color.FromArgb(0, color.R, color.G, color.B) };
-        pthGrBrush.SurroundColors = colors;
-        pthGrBrush.WrapMode = WrapMode.Clamp;
+        gradientBrush.SurroundColors = colors;
+        gradientBrush.WrapMode = WrapMode.Clamp;
 
-        return pthGrBrush;
+        return gradientBrush;
     }
 
     private PathGradientBrush GetLaneNameBackgroundBrushRight(GraphicsPath path, Color color, int laneNumber)
     {
-        PathGradientBrush pthGrBrush = new(path);
+        PathGradientBrush gradientBrush = new(path);
 
-        pthGrBrush.CenterPoint = new(path.GetBounds().Right, path.GetBounds().Top + path.GetBounds().Height / 2);
+        gradientBrush.CenterPoint = new(path.GetBounds().Right, path.GetBounds().Top + path.GetBounds().Height / 2);
 
         // From the right side, the focus is fixed at half the width and centred on the path's
         // right edge.
-        pthGrBrush.FocusScales = new(.5f, 1);
-        pthGrBrush.CenterColor = Color.FromArgb(200, color.R, color.G, color.B);
+        gradientBrush.FocusScales = new(.5f, 1);
+        gradientBrush.CenterColor = Color.FromArgb(200, color.R, color.G, color.B);
         Color[] colors = { Color.FromArgb(0, color.R, color.G, color.B) };
-        pthGrBrush.SurroundColors = colors;
-        pthGrBrush.WrapMode = WrapMode.Clamp;
+        gradientBrush.SurroundColors = colors;
+        gradientBrush.WrapMode = WrapMode.Clamp;
 
-        return pthGrBrush;
+        return gradientBrush;
     }
 
     /// <summary>
@@ -1514,8 +1514,8 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private async void LaneDataChanged(LaneDataChangedEventArgs obj)
     {
-        PoolAndTimer poolAndtimer = new(obj.PoolId, obj.TimerNumber);
-        if (!_dataStore.InputData.ContainsKey(poolAndtimer)) return;
+        PoolAndTimer poolAndTimer = new(obj.PoolId, obj.TimerNumber);
+        if (!_dataStore.InputData.ContainsKey(poolAndTimer)) return;
         if (!_dataStore.DataSettled) return;
         // Only updates flagged All or Time are handled.
         if (!obj.WhatChanged.HasFlag(LaneDataChangedFlags.All) &&
@@ -1523,7 +1523,7 @@ internal class NdiRenderer : BindableBase
             return;
 
         // obj.LaneNumber is 1-based.
-        LaneDataForOverlay laneData = _dataStore.InputData[poolAndtimer].SwimmingData.Lanes[obj.LaneNumber - 1];
+        LaneDataForOverlay laneData = _dataStore.InputData[poolAndTimer].SwimmingData.Lanes[obj.LaneNumber - 1];
         if (string.IsNullOrWhiteSpace(laneData.Time) || laneData.Time == laneData.LastTimeShown)
         {
             return;
@@ -1578,7 +1578,7 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private void RenderInLanes(Graphics graphics)
     {
-        PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
+        PoolAndTimer poolAndTimer = new(Settings.PoolId, Settings.TimerNumber);
         if (SettingUpPool)
         {
             if (Settings.FromRightSide)
@@ -1588,7 +1588,7 @@ internal class NdiRenderer : BindableBase
             return;
         }
 
-        if (_dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
+        if (_dataStore?.InputData?.ContainsKey(poolAndTimer) != true) return;
 
         // The clip is saved and restored around the lanes so that the header boxes drawn
         // afterwards are not cut to the pool shape.
@@ -1635,10 +1635,10 @@ internal class NdiRenderer : BindableBase
                             LeftStringFormat);
 
         using var valueFontToRender = new Font(LaneNumberFontFamily, 35);
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].SwimmingData.EventNumber.ToString(), valueFontToRender,
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].SwimmingData.EventNumber.ToString(), valueFontToRender,
                             new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeText ?? Color.White), new RectangleF(120, 20, 150, 50),
                             RightStringFormat);
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].SwimmingData.HeatNumber.ToString(), valueFontToRender,
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].SwimmingData.HeatNumber.ToString(), valueFontToRender,
                             new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeText ?? Color.White), new RectangleF(120, 70, 150, 50),
                             RightStringFormat);
 
@@ -1646,18 +1646,18 @@ internal class NdiRenderer : BindableBase
         graphics.FillRectangle(new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeBackground ?? Color.DodgerBlue).WithOpacity(90), 1600, 55, 300, 60);
         graphics.DrawRectangle(innerPen.WithOpacity(90), 1600, 20, 300, 95);
 
-        var eventTitle = AdjustingLanes ? "200 METER FREESTYLE" : _dataStore.InputData[poolAndtimer].SwimmingData.EventTitle;
+        var eventTitle = AdjustingLanes ? "200 METER FREESTYLE" : _dataStore.InputData[poolAndTimer].SwimmingData.EventTitle;
         using Font eventTitleFont = new(LaneNumberFontFamily, 20, FontStyle.Bold);
         SizeF customSize = graphics.MeasureString(eventTitle, eventTitleFont);
         // Fits the title to the 300-wide strip. Example: a title 400 wide gives 0.75, so size 15.
         // An empty title measures zero wide, the ratio becomes infinity, the clamp gives 1.5, and
         // size 20 is used.
-        float titleWidthMultipler = 300 / customSize.Width;
-        titleWidthMultipler = Math.Clamp(titleWidthMultipler, 0.5f, 1.5f);
+        float titleWidthMultiplier = 300 / customSize.Width;
+        titleWidthMultiplier = Math.Clamp(titleWidthMultiplier, 0.5f, 1.5f);
         Font eventTitleFontRender;
-        if (titleWidthMultipler < 1)
+        if (titleWidthMultiplier < 1)
         {
-            eventTitleFontRender = new(LaneNumberFontFamily, 20 * titleWidthMultipler, FontStyle.Bold);
+            eventTitleFontRender = new(LaneNumberFontFamily, 20 * titleWidthMultiplier, FontStyle.Bold);
             graphics.DrawString(eventTitle, eventTitleFontRender,
                             new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeBackground ?? Color.DodgerBlue), new RectangleF(1600, 20, 300, 39),
                             CenteredStringFormat);
@@ -1669,7 +1669,7 @@ internal class NdiRenderer : BindableBase
                             new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeBackground ?? Color.DodgerBlue), new RectangleF(1600, 20, 300, 39),
                             CenteredStringFormat);
         }
-        var runningTime = AdjustingLanes ? "1:56.4" : _dataStore.InputData[poolAndtimer].SwimmingData.RunningTime;
+        var runningTime = AdjustingLanes ? "1:56.4" : _dataStore.InputData[poolAndTimer].SwimmingData.RunningTime;
         graphics.DrawString(runningTime, labelFontToRender,
                             new SolidBrush(Settings.SwimmingHighDefEventHeatRunningTimeText ?? Color.White), new RectangleF(1600, 60, 300, 60),
                             RightStringFormat);
@@ -1687,18 +1687,18 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private async void RunningStateChanged(RunningStateChangedEventArgs obj)
     {
-        PoolAndTimer poolAndtimer = new(obj.PoolId, obj.TimerNumber);
-        if (!_dataStore.InputData.ContainsKey(poolAndtimer)) return;
+        PoolAndTimer poolAndTimer = new(obj.PoolId, obj.TimerNumber);
+        if (!_dataStore.InputData.ContainsKey(poolAndTimer)) return;
         switch (obj.RaceRunningState)
         {
             case RaceRunningState.Running:
-                var swimming = _dataStore.InputData[poolAndtimer].SwimmingData;
+                var swimming = _dataStore.InputData[poolAndTimer].SwimmingData;
                 var eventAndHeat = (swimming.EventNumber, swimming.HeatNumber);
                 await Task.Delay(Settings.StartListHoldTime);
                 if (swimming.RunningState != RaceRunningState.Running || (swimming.EventNumber, swimming.HeatNumber) != eventAndHeat) break;
                 _logger.LogInformation("Clearing Start List");
-                _dataStore.InputData[poolAndtimer].SwimmingData.CurrentRaceRenderingState = RaceRenderingState.RaceRunning;
-                _dataStore.InputData[poolAndtimer].SwimmingData.Lanes.ForEach(l =>
+                _dataStore.InputData[poolAndTimer].SwimmingData.CurrentRaceRenderingState = RaceRenderingState.RaceRunning;
+                _dataStore.InputData[poolAndTimer].SwimmingData.Lanes.ForEach(l =>
                  {
                      l.LaneRenderingState = LaneRenderingState.ClearingStartList;
                      l.TransitionDirection = TransitionDirection.TowardBlocksVanish;
@@ -1706,7 +1706,7 @@ internal class NdiRenderer : BindableBase
                  });
                 break;
             case RaceRunningState.Reset:
-                _dataStore.InputData[poolAndtimer].SwimmingData.CurrentRaceRenderingState = RaceRenderingState.RaceReset;
+                _dataStore.InputData[poolAndTimer].SwimmingData.CurrentRaceRenderingState = RaceRenderingState.RaceReset;
                 break;
         }
     }
@@ -1728,9 +1728,9 @@ internal class NdiRenderer : BindableBase
         var yOffset = 54 + (Debugger.IsAttached ? 5 : 0);
         
         // Timer number 0 is read as timer 1.
-        PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber == 0 ? 1 : Settings.TimerNumber);
+        PoolAndTimer poolAndTimer = new(Settings.PoolId, Settings.TimerNumber == 0 ? 1 : Settings.TimerNumber);
         // Outside preview, nothing is drawn when this pool and timer has no data.
-        if (!AdjustingLanes && _dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
+        if (!AdjustingLanes && _dataStore?.InputData?.ContainsKey(poolAndTimer) != true) return;
         StringFormat centerCenterStringFormat = new()
                                        {
                                            Alignment = StringAlignment.Center,
@@ -1760,7 +1760,7 @@ internal class NdiRenderer : BindableBase
             GuestScore = "1",
         GuestExclusionTimeA = "13",
         GuestExclusionPlayerA = "8",
-        } : _dataStore.InputData[poolAndtimer].PoloData;
+        } : _dataStore.InputData[poolAndTimer].PoloData;
 
         // The boxes are filled without antialiasing so their edges stay sharp. HighQuality is
         // restored before the text, because this Graphics object carries its settings into every
@@ -1779,7 +1779,7 @@ internal class NdiRenderer : BindableBase
         Rectangle guestExclusionC = new(xOffset + 192 + 12 + 140, yOffset + 54 + 4, 70, 54);
 
         Rectangle timeName = new(xOffset, yOffset + 108 + 8, 110, 54);
-        Rectangle periondWithText = new(xOffset + 110 + 4, yOffset + 108 + 8, 78, 54);
+        Rectangle periodWithText = new(xOffset + 110 + 4, yOffset + 108 + 8, 78, 54);
         Rectangle periodValue = new(xOffset + 110 + 78 + 8, yOffset + 108 + 8, 70, 54);
         
         
@@ -1791,7 +1791,7 @@ internal class NdiRenderer : BindableBase
         graphics.FillRectangle(new SolidBrush(Settings.TeamTwoColor ?? Color.DodgerBlue), new Rectangle(xOffset - 10, yOffset + 54 + 4, 10, 54));
 
         graphics.FillRectangle(Brushes.LightGray, timeName);
-        graphics.FillRectangle(Brushes.DimGray, periondWithText);
+        graphics.FillRectangle(Brushes.DimGray, periodWithText);
         // The shot-clock box and the shot time appear only when the period is a number, so they
         // are hidden for the half and the break.
         var isNumericPeriod = int.TryParse(dataToRender.Period, out var periodInt);
@@ -1831,7 +1831,7 @@ internal class NdiRenderer : BindableBase
             graphics.DrawString(dataToRender.ShotTime, valueFont, Brushes.Black, periodValue, centerCenterStringFormat);
 
         var periodToDisplayString = ConvertPeriodText(dataToRender.Period);
-        GraphicsHelper.DrawScaledString(graphics, periodToDisplayString, shortValueFont, Brushes.White, periondWithText, centerCenterStringFormat);
+        GraphicsHelper.DrawScaledString(graphics, periodToDisplayString, shortValueFont, Brushes.White, periodWithText, centerCenterStringFormat);
 
         if(!string.IsNullOrWhiteSpace(dataToRender.HomeExclusionTimeA))
             GraphicsHelper.DrawScaledString(graphics, dataToRender.HomeExclusionTimeA, valueFont, Brushes.Black, homeExclusionA, centerCenterStringFormat);
@@ -1855,8 +1855,8 @@ internal class NdiRenderer : BindableBase
     /// </summary>
     private void RenderPoloBar(Graphics graphics)
     {
-        PoolAndTimer poolAndtimer = new(Settings.PoolId, Settings.TimerNumber);
-        if (_dataStore?.InputData?.ContainsKey(poolAndtimer) != true) return;
+        PoolAndTimer poolAndTimer = new(Settings.PoolId, Settings.TimerNumber);
+        if (_dataStore?.InputData?.ContainsKey(poolAndTimer) != true) return;
         using Font valueFont = new(new FontFamily("Calibri"), 54, FontStyle.Bold, GraphicsUnit.Pixel);
         using Font smallerValueFont = new(new FontFamily("Calibri"), 45, FontStyle.Bold, GraphicsUnit.Pixel);
         int barTop;
@@ -1888,28 +1888,28 @@ internal class NdiRenderer : BindableBase
                                         Alignment = StringAlignment.Center,
                                         LineAlignment = StringAlignment.Center
                                     };
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].PoloData.HomeTeamName, valueFont, Brushes.Black, new RectangleF(310,barTop,324.75f,67), stringFormat);
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].PoloData.HomeScore, valueFont, Brushes.Black, new RectangleF(634.75f,barTop,108.25f,67), stringFormat);
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].PoloData.HomeTeamName, valueFont, Brushes.Black, new RectangleF(310,barTop,324.75f,67), stringFormat);
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].PoloData.HomeScore, valueFont, Brushes.Black, new RectangleF(634.75f,barTop,108.25f,67), stringFormat);
         
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].PoloData.GuestTeamName, valueFont, Brushes.Black, new RectangleF(743,barTop,324.75f,67), stringFormat);
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].PoloData.GuestScore, valueFont, Brushes.Black, new RectangleF(1067.75f,barTop,108.25f,67), stringFormat);
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].PoloData.GuestTeamName, valueFont, Brushes.Black, new RectangleF(743,barTop,324.75f,67), stringFormat);
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].PoloData.GuestScore, valueFont, Brushes.Black, new RectangleF(1067.75f,barTop,108.25f,67), stringFormat);
 
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].PoloData.GameTime, valueFont, Brushes.Black, new RectangleF(1176,barTop,144.33333f,67), stringFormat);
-        graphics.DrawString(_dataStore.InputData[poolAndtimer].PoloData.ShotTime, valueFont, Brushes.Black, new RectangleF(1320.3334f,barTop,144.33333f,67), stringFormat);
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].PoloData.GameTime, valueFont, Brushes.Black, new RectangleF(1176,barTop,144.33333f,67), stringFormat);
+        graphics.DrawString(_dataStore.InputData[poolAndTimer].PoloData.ShotTime, valueFont, Brushes.Black, new RectangleF(1320.3334f,barTop,144.33333f,67), stringFormat);
         stringFormat = new()
                         {
                             Alignment = StringAlignment.Center,
                             LineAlignment = StringAlignment.Center
                         };
-        var v = ConvertPeriodText(_dataStore.InputData[poolAndtimer].PoloData.Period);
+        var periodText = ConvertPeriodText(_dataStore.InputData[poolAndTimer].PoloData.Period);
         // BREAK uses the smaller 45-pixel font to fit the 144-wide cell.
-        if (v == "BREAK")
+        if (periodText == "BREAK")
         {
-            graphics.DrawString(v, smallerValueFont, Brushes.Black, new RectangleF(1464.6667f,barTop,144.33333f,67), stringFormat);
+            graphics.DrawString(periodText, smallerValueFont, Brushes.Black, new RectangleF(1464.6667f,barTop,144.33333f,67), stringFormat);
         }
         else
         {
-            graphics.DrawString(v, valueFont, Brushes.Black,
+            graphics.DrawString(periodText, valueFont, Brushes.Black,
                                 new RectangleF(1464.6667f, barTop, 144.33333f, 67), stringFormat);
         }
     }

@@ -78,20 +78,20 @@ namespace MelteNix.Services
 				{
 					msg.Time = String.Empty;
 				}
-				LaneDataForOverlay ld = inputData.SwimmingData.Lanes[msg.RealLaneNumber - 1];
+				LaneDataForOverlay laneData = inputData.SwimmingData.Lanes[msg.RealLaneNumber - 1];
 				LaneDataChangedFlags flags = LaneDataChangedFlags.None;
-				if (msg.DisplayLaneNumber != ld.DisplayLaneNumber) flags |= LaneDataChangedFlags.LaneNumber;
-				if (msg.Place != ld.Place) flags |= LaneDataChangedFlags.Place;
-				if (msg.Time != ld.Time) flags |= LaneDataChangedFlags.Time;
-				if (msg.SplitTime != ld.SplitTime) flags |= LaneDataChangedFlags.SplitTime;
+				if (msg.DisplayLaneNumber != laneData.DisplayLaneNumber) flags |= LaneDataChangedFlags.LaneNumber;
+				if (msg.Place != laneData.Place) flags |= LaneDataChangedFlags.Place;
+				if (msg.Time != laneData.Time) flags |= LaneDataChangedFlags.Time;
+				if (msg.SplitTime != laneData.SplitTime) flags |= LaneDataChangedFlags.SplitTime;
 				// First and last name share the Name flag.
-				if (msg.LastName != ld.LastName) flags |= LaneDataChangedFlags.Name;
-				if (msg.FirstName != ld.FirstName) flags |= LaneDataChangedFlags.Name;
-				if (msg.Team != ld.Team) flags |= LaneDataChangedFlags.Team;
-				if (msg.LengthsCompleted != ld.LengthsCompleted) flags |= LaneDataChangedFlags.LengthsCompleted;
+				if (msg.LastName != laneData.LastName) flags |= LaneDataChangedFlags.Name;
+				if (msg.FirstName != laneData.FirstName) flags |= LaneDataChangedFlags.Name;
+				if (msg.Team != laneData.Team) flags |= LaneDataChangedFlags.Team;
+				if (msg.LengthsCompleted != laneData.LengthsCompleted) flags |= LaneDataChangedFlags.LengthsCompleted;
 				// The flags are worked out against the old values first, so this copy has to come
 				// after them. The event is published even when no flag is set.
-				ld.CopyDataFromLdm(msg);
+				laneData.CopyDataFromLdm(msg);
 
 				_eventAggregator.GetEvent<LaneDataChangedEvent>().Publish(new(msg.PoolId, msg.TimerNumber, msg.RealLaneNumber, flags));
 
@@ -100,21 +100,21 @@ namespace MelteNix.Services
 
 		public void ProcessRunningTimeMessage(RunningTimeMessage msg)
 		{
-			var _poolAndTimer = new PoolAndTimer(msg.PoolId, msg.TimerNumber);
-			if (InputData.ContainsKey(_poolAndTimer))
+			var poolAndTimer = new PoolAndTimer(msg.PoolId, msg.TimerNumber);
+			if (InputData.ContainsKey(poolAndTimer))
 			{
-				SetRunningTime(_poolAndTimer, msg.RunningTime);
+				SetRunningTime(poolAndTimer, msg.RunningTime);
 			}
 		}
 
 		public void ProcessSwimmingDataMessage(SwimmingDataMessage msg)
 		{
-			var _poolAndTimer = new PoolAndTimer(msg.PoolId, msg.TimerNumber);
-			if (InputData.TryGetValue(_poolAndTimer, out AquaticsInputData? inputData))
+			var poolAndTimer = new PoolAndTimer(msg.PoolId, msg.TimerNumber);
+			if (InputData.TryGetValue(poolAndTimer, out AquaticsInputData? inputData))
 			{
 				inputData.SwimmingData.MeetTitle = msg.MeetTitle;
 				inputData.SwimmingData.EventTitle = msg.EventTitle;
-				SetEventHeat(_poolAndTimer, msg.EventNumber, msg.HeatNumber);
+				SetEventHeat(poolAndTimer, msg.EventNumber, msg.HeatNumber);
 			}
 		}
 
@@ -305,15 +305,15 @@ namespace MelteNix.Services
 				// Rank -1 starts a new leaderboard by clearing the buffer that collects entries.
 				// Rank 999 publishes the buffered entries as the Leaderboard and starts a new
 				// buffer. The 999 message is then added to the new buffer.
-				if (int.TryParse(msg.Rank, out int iRank))
+				if (int.TryParse(msg.Rank, out int rank))
 				{
-					if (iRank == -1)
+					if (rank == -1)
 					{
 						InputData[poolAndTimer].DivingData.TempLeaderboard.Clear();
 						return;
 					}
 
-					if (iRank == 999)
+					if (rank == 999)
 					{
 						InputData[poolAndTimer].DivingData.Leaderboard = InputData[poolAndTimer].DivingData.TempLeaderboard;
 						InputData[poolAndTimer].DivingData.TempLeaderboard = new();
@@ -321,7 +321,7 @@ namespace MelteNix.Services
 
 					InputData[poolAndTimer].DivingData.TempLeaderboard.Add(LeaderboardDataForDisplay.CopyFromLeaderboardMessage(msg));
 					// This takes the rank of the latest entry, so 999 is stored here too.
-					InputData[poolAndTimer].DivingData.MaxLeaderboardSpots = iRank;
+					InputData[poolAndTimer].DivingData.MaxLeaderboardSpots = rank;
 				}
 			}
 		}
