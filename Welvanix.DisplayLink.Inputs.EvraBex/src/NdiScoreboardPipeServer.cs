@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -41,10 +40,10 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
             // The first run comes after 5 seconds, then every 95 ms. This timer is periodic, so a
             // run that takes longer than 95 ms can overlap the next one on another pool thread.
             _runningTimeTimer = new Timer(OnRunningTimeTimerRefresh, null, new TimeSpan(0, 0, 0, 5, 0), new TimeSpan(0, 0, 0, 0, 95));
-            // The period of -1 milliseconds makes this a one-shot timer. The callback re-arms it
+            // The infinite period makes this a one-shot timer. The callback re-arms it
             // when it finishes, so lane-data runs never overlap and the 250 ms gap counts from the
             // end of each run.
-            _laneDataTimer = new Timer(OnLaneDataTimer, null, new TimeSpan(0, 0, 0, 0, 250), new TimeSpan(0, 0, 0, 0, -1));
+            _laneDataTimer = new Timer(OnLaneDataTimer, null, new TimeSpan(0, 0, 0, 0, 250), Timeout.InfiniteTimeSpan);
 
             // StartPipeThread must run only once, because a second call adds the same keys again
             // and Dictionary.Add throws. After this loop the key set is fixed, since
@@ -58,14 +57,12 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
 
         private void OnRunningTimeTimerRefresh(object state)
         {
-            var sw = Stopwatch.StartNew();
-
             try
             {
                 // ToList copies the active entries before the slow core reads. An update from the
                 // read thread during the copy can still make the enumeration throw
                 // InvalidOperationException; the catch below then skips the rest of this tick.
-                foreach (var pool in _activePools.Where(x => x.Value == true && (int)x.Key.PoolIdentifier >= 1 && (int)x.Key.PoolIdentifier <= 4).ToList())
+                foreach (var pool in _activePools.Where(x => x.Value == true && x.Key.PoolIdentifier >= PoolIdentifier.Pool1 && x.Key.PoolIdentifier <= PoolIdentifier.Pool4).ToList())
                 {
                     int? poolNumber = (int)pool.Key.PoolIdentifier;
                     // Messages carry the 1-based timer number, while the core is asked with a
@@ -83,7 +80,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                     }
                     else if (sport == "WaterPolo")
                     {
-                        var rtm = new WaterPoloTimesMessage
+                        var timesMessage = new WaterPoloTimesMessage
                         {
                             PoolId = pool.Key.PoolIdentifier,
                             TimerNumber = pool.Key.TimerNumber,
@@ -97,21 +94,20 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                             GuestExclusionTimeB = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_WP_WTB", poolNumber, null, timerNumber),
                             GuestExclusionTimeC = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_WP_WTC", poolNumber, null, timerNumber),
                         };
-                        SendViaPipe(rtm);
+                        SendViaPipe(timesMessage);
                     }
                 }
 
-                foreach (var pool in _activePools.Where(x => x.Value == true && (int)x.Key.PoolIdentifier >= 5 && (int)x.Key.PoolIdentifier <= 9).ToList())
+                foreach (var pool in _activePools.Where(x => x.Value == true && x.Key.PoolIdentifier >= PoolIdentifier.CalviTec && x.Key.PoolIdentifier <= PoolIdentifier.GalleBex).ToList())
                 {
                     // Identifiers 5 to 9 are read from the MultiSport class as pools 1 to 5; for
                     // example, 7 - 5 + 1 = 3.
-                    int? poolNumber = ((int)pool.Key.PoolIdentifier) - 5 + 1;
+                    int? poolNumber = pool.Key.PoolIdentifier - PoolIdentifier.CalviTec + 1;
                     var timerNumber = pool.Key.TimerNumber - 1;
-                    var sport = _core.GetDataItemFromClass("WELVANIX MultiSport", "MSD_HIDDEN_SPORT", poolNumber, null, timerNumber);
 
                     // MultiSport pools always get a water polo message, whatever their sport value
                     // is.
-                    WaterPoloTimesMessage rtm = new WaterPoloTimesMessage
+                    WaterPoloTimesMessage timesMessage = new WaterPoloTimesMessage
                     {
                         PoolId = pool.Key.PoolIdentifier,
                         TimerNumber = pool.Key.TimerNumber,
@@ -129,19 +125,17 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                     // A home timeout wins over a guest timeout. When both are blank, TimeoutState
                     // is left unset.
                     if (!string.IsNullOrWhiteSpace(_core.GetDataItemFromClass("WELVANIX MultiSport", "MSD_WP_HomeTimeoutTime", poolNumber, null, timerNumber)))
-                        rtm.TimeoutState = "Home";
+                        timesMessage.TimeoutState = "Home";
                     else if (!string.IsNullOrWhiteSpace(_core.GetDataItemFromClass("WELVANIX MultiSport", "MSD_WP_GuestTimeoutTime", poolNumber, null, timerNumber)))
-                        rtm.TimeoutState = "Guest";
+                        timesMessage.TimeoutState = "Guest";
 
-                    SendViaPipe(rtm);
+                    SendViaPipe(timesMessage);
                 }
             }
             catch (InvalidOperationException ex)
             {
                 Console.WriteLine(ex);
             }
-
-            sw.Stop();
         }
         
         public NdiScoreboardPipeServer()
@@ -189,7 +183,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
             try
             {
                 // Stop the timer temporarily
-                _laneDataTimer.Change(-1, -1);
+                _laneDataTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (ObjectDisposedException)
             {
@@ -197,11 +191,9 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                 return;
             }
 
-            var sw = Stopwatch.StartNew();
-
             try
             {
-                foreach (var pool in _activePools.Where(x => x.Value == true && (int)x.Key.PoolIdentifier >= 1 && (int)x.Key.PoolIdentifier <= 4).ToList())
+                foreach (var pool in _activePools.Where(x => x.Value == true && x.Key.PoolIdentifier >= PoolIdentifier.Pool1 && x.Key.PoolIdentifier <= PoolIdentifier.Pool4).ToList())
                 {
                     int? poolNumber = (int)pool.Key.PoolIdentifier;
                     int timerNumber = pool.Key.TimerNumber - 1;
@@ -211,7 +203,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                     {
                         // The header message goes out before the 12 lane messages of the same pool
                         // and timer.
-                        var rtm = new SwimmingDataMessage
+                        var swimmingMessage = new SwimmingDataMessage
                         {
                             PoolId = pool.Key.PoolIdentifier,
                             TimerNumber = pool.Key.TimerNumber,
@@ -221,7 +213,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                             HeatNumber = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_SW_HT", poolNumber, null, timerNumber),
                         };
 
-                        SendViaPipe(rtm);
+                        SendViaPipe(swimmingMessage);
 
                         for (int laneNumber = 1; laneNumber <= 12; laneNumber++)
                         {
@@ -229,7 +221,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                             // 23 and 24 (11 + 12, 12 + 12). RealLaneNumber still carries 1 to 12,
                             // so the client never sees the shifted row.
                             int laneIndex = laneNumber <= 10 ? laneNumber : laneNumber + 12;
-                            var sdm = new LaneDataMessage
+                            var laneMessage = new LaneDataMessage
                             {
                                 PoolId = pool.Key.PoolIdentifier,
                                 TimerNumber = pool.Key.TimerNumber,
@@ -246,51 +238,51 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                                 LengthsCompleted = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_SW_LANE_LENGTHS", poolNumber, laneIndex, timerNumber)
                             };
 
-                            SendViaPipe(sdm);
+                            SendViaPipe(laneMessage);
                         }
                     }
                     else if (sport == "Diving")
                     {
-                        var rtm = new DivingDataMessage();
+                        var divingMessage = new DivingDataMessage();
 
-                        rtm.PoolId = pool.Key.PoolIdentifier;
-                        rtm.TimerNumber = pool.Key.TimerNumber;
-                        rtm.TotalDivers = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_TDIV", poolNumber, null, timerNumber);
-                        rtm.CurrentRound = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_RND", poolNumber, null, timerNumber);
-                        rtm.TotalRounds = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_TRND", poolNumber, null, timerNumber);
-                        rtm.EventTitle = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_ET", poolNumber, null, timerNumber);
-                        rtm.EventTitleShort = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_ETS", poolNumber, null, timerNumber);
+                        divingMessage.PoolId = pool.Key.PoolIdentifier;
+                        divingMessage.TimerNumber = pool.Key.TimerNumber;
+                        divingMessage.TotalDivers = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_TDIV", poolNumber, null, timerNumber);
+                        divingMessage.CurrentRound = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_RND", poolNumber, null, timerNumber);
+                        divingMessage.TotalRounds = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_TRND", poolNumber, null, timerNumber);
+                        divingMessage.EventTitle = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_ET", poolNumber, null, timerNumber);
+                        divingMessage.EventTitleShort = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_ETS", poolNumber, null, timerNumber);
 
-                        rtm.DiveNumber = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DNP", poolNumber, null, timerNumber);
-                        rtm.DegreeOfDifficulty = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DD", poolNumber, null, timerNumber);
-                        rtm.CurrentDiverTotal = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_CDT", poolNumber, null, timerNumber);
-                        rtm.DiveDescription = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DL", poolNumber, null, timerNumber);
-                        rtm.DiveDescriptionShort = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DS", poolNumber, null, timerNumber);
-                        rtm.AwardToOvertakeLeader = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_OS", poolNumber, null, timerNumber);
-                        rtm.PointsToOvertakeLeader = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_OP", poolNumber, null, timerNumber);
-                        rtm.CurrentDiverScore = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_AWD", poolNumber, null, timerNumber);
+                        divingMessage.DiveNumber = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DNP", poolNumber, null, timerNumber);
+                        divingMessage.DegreeOfDifficulty = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DD", poolNumber, null, timerNumber);
+                        divingMessage.CurrentDiverTotal = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_CDT", poolNumber, null, timerNumber);
+                        divingMessage.DiveDescription = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DL", poolNumber, null, timerNumber);
+                        divingMessage.DiveDescriptionShort = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_DS", poolNumber, null, timerNumber);
+                        divingMessage.AwardToOvertakeLeader = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_OS", poolNumber, null, timerNumber);
+                        divingMessage.PointsToOvertakeLeader = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_OP", poolNumber, null, timerNumber);
+                        divingMessage.CurrentDiverScore = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_AWD", poolNumber, null, timerNumber);
 
                         // These flags are true only for exactly "True", with that letter case.
-                        rtm.IsScoreData = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_SHOW_SCORES", poolNumber, null, timerNumber) == "True";
-                        rtm.IsPresentationData = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_SHOW_PRES", poolNumber, null, timerNumber) == "True";
+                        divingMessage.IsScoreData = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_SHOW_SCORES", poolNumber, null, timerNumber) == "True";
+                        divingMessage.IsPresentationData = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_SHOW_PRES", poolNumber, null, timerNumber) == "True";
 
-                        rtm.CurrentDiverNumber = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_CDN", poolNumber, null, timerNumber);
-                        rtm.CurrentDiverTeam = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_AF", poolNumber, null, timerNumber);
-                        rtm.CurrentDiverName = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_NM", poolNumber, null, timerNumber);
-                        rtm.CurrentRank = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_CRNK", poolNumber, null, timerNumber);
-                        rtm.PreviousRoundRank = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_LRNK", poolNumber, null, timerNumber);
-                        rtm.PreviousRound = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_PRND", poolNumber, null, timerNumber);
+                        divingMessage.CurrentDiverNumber = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_CDN", poolNumber, null, timerNumber);
+                        divingMessage.CurrentDiverTeam = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_AF", poolNumber, null, timerNumber);
+                        divingMessage.CurrentDiverName = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_DV_NM", poolNumber, null, timerNumber);
+                        divingMessage.CurrentRank = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_CRNK", poolNumber, null, timerNumber);
+                        divingMessage.PreviousRoundRank = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_LRNK", poolNumber, null, timerNumber);
+                        divingMessage.PreviousRound = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_HIDDEN_PRND", poolNumber, null, timerNumber);
 
 
                         StringBuilder judgesAwards = new StringBuilder();
                         StringBuilder castOuts = new StringBuilder();
 
-                        for (int laneNumber = 1; laneNumber <= 11; laneNumber++)
+                        for (int judgeNumber = 1; judgeNumber <= 11; judgeNumber++)
                         {
                             // Judges 1 to 9 read rows 1 to 9, but judges 10 and 11 read rows 27
                             // and 28 (10 + 17, 11 + 17). Both lists therefore always have 11 slots
                             // before trimming.
-                            int judgeIndex = laneNumber < 10 ? laneNumber : laneNumber + 17;
+                            int judgeIndex = judgeNumber < 10 ? judgeNumber : judgeNumber + 17;
 
                             judgesAwards.AppendFormat("{0},", _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DV_JA", poolNumber, judgeIndex, timerNumber));
                             // A judge's entry is "True" only when the cast value equals "none" in
@@ -302,10 +294,10 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                         // judges vanish too. For example, "8,7,,,,,,,,," becomes "8,7". The award
                         // list can be shorter than 11 entries, while the cast-out list always
                         // keeps 11, because "True" and "False" are never empty.
-                        rtm.JudgesAwards = judgesAwards.ToString().TrimEnd(',');
-                        rtm.JudgesCastOut = castOuts.ToString().TrimEnd(',');
+                        divingMessage.JudgesAwards = judgesAwards.ToString().TrimEnd(',');
+                        divingMessage.JudgesCastOut = castOuts.ToString().TrimEnd(',');
 
-                        SendViaPipe(rtm);
+                        SendViaPipe(divingMessage);
 
                         // If the count is not an integer, no leaderboard message is sent at all,
                         // not even the frames.
@@ -319,20 +311,20 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                             // count is zero or negative and the row loop never runs.
                             SendViaPipe(new LeaderboardMessage { Rank = "-1", PoolId = pool.Key.PoolIdentifier, TimerNumber = pool.Key.TimerNumber });
 
-                            for (int laneNumber = 1; laneNumber <= leaderboardCount; laneNumber++)
+                            for (int rowNumber = 1; rowNumber <= leaderboardCount; rowNumber++)
                             {
-                                var sdm = new LeaderboardMessage
+                                var leaderboardMessage = new LeaderboardMessage
                                 {
                                     PoolId = pool.Key.PoolIdentifier,
                                     TimerNumber = pool.Key.TimerNumber,
-                                    Rank = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_R", poolNumber, laneNumber, timerNumber),
-                                    LastName = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_LN", poolNumber, laneNumber, timerNumber),
-                                    FirstName = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_FN", poolNumber, laneNumber, timerNumber),
-                                    Age = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_C", poolNumber, laneNumber, timerNumber),
-                                    Team = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_TM", poolNumber, laneNumber, timerNumber),
-                                    TimeOrScore = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_SC", poolNumber, laneNumber, timerNumber)
+                                    Rank = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_R", poolNumber, rowNumber, timerNumber),
+                                    LastName = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_LN", poolNumber, rowNumber, timerNumber),
+                                    FirstName = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_FN", poolNumber, rowNumber, timerNumber),
+                                    Age = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_C", poolNumber, rowNumber, timerNumber),
+                                    Team = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_TM", poolNumber, rowNumber, timerNumber),
+                                    TimeOrScore = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "SCBD_DR_HIDDEN_SC", poolNumber, rowNumber, timerNumber)
                                 };
-                                SendViaPipe(sdm);
+                                SendViaPipe(leaderboardMessage);
                             }
 
                             SendViaPipe(new LeaderboardMessage { Rank = "999", PoolId = pool.Key.PoolIdentifier, TimerNumber = pool.Key.TimerNumber });
@@ -340,7 +332,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                     }
                     else if (sport == "WaterPolo")
                     {
-                        var rtm = new WaterPoloDataMessage
+                        var poloMessage = new WaterPoloDataMessage
                         {
                             PoolId = pool.Key.PoolIdentifier,
                             TimerNumber = pool.Key.TimerNumber,
@@ -363,17 +355,16 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                             GuestTeamName = _core.GetDataItemFromClass("WELVANIX Aquatic Sports", "MM_WP_WAF", poolNumber, null, timerNumber),
                         };
 
-                        SendViaPipe(rtm);
+                        SendViaPipe(poloMessage);
                     }
                 }
 
-                foreach (var pool in _activePools.Where(x => x.Value == true && (int)x.Key.PoolIdentifier >= 5 && (int)x.Key.PoolIdentifier <= 9).ToList())
+                foreach (var pool in _activePools.Where(x => x.Value == true && x.Key.PoolIdentifier >= PoolIdentifier.CalviTec && x.Key.PoolIdentifier <= PoolIdentifier.GalleBex).ToList())
                 {
-                    int? poolNumber = ((int)pool.Key.PoolIdentifier) - 5 + 1;
+                    int? poolNumber = pool.Key.PoolIdentifier - PoolIdentifier.CalviTec + 1;
                     var timerNumber = pool.Key.TimerNumber - 1;
-                    var sport = _core.GetDataItemFromClass("WELVANIX MultiSport", "MSD_HIDDEN_SPORT", poolNumber, null, timerNumber);
 
-                    var rtm = new WaterPoloDataMessage
+                    var poloMessage = new WaterPoloDataMessage
                     {
                         PoolId = pool.Key.PoolIdentifier,
                         TimerNumber = pool.Key.TimerNumber,
@@ -399,7 +390,7 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                         GuestTeamName = _core.GetDataItemFromClass("WELVANIX MultiSport", "MSG_WP_GuestTeamName", poolNumber, null, timerNumber),
                     };
 
-                    SendViaPipe(rtm);
+                    SendViaPipe(poloMessage);
                 }
             }
             catch (InvalidOperationException ex)
@@ -407,13 +398,11 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                 Console.WriteLine(ex);
             }
 
-            sw.Stop();
-
             try
             {
                 // Re-arming here, after all sends, keeps at most one lane-data run in flight. If
                 // the timer was disposed in the meantime, the exception below ends the cycle.
-                _laneDataTimer.Change(new TimeSpan(0, 0, 0, 0, 250), new TimeSpan(0, 0, 0, 0, -1));
+                _laneDataTimer.Change(new TimeSpan(0, 0, 0, 0, 250), Timeout.InfiniteTimeSpan);
             }
             catch (ObjectDisposedException)
             {
@@ -455,13 +444,13 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
 
                 while (true)
                 {
-                    MessageBase rObject;
+                    MessageBase message;
                     try
                     {
                         // This blocks until a full frame arrives. A null result means the client
                         // closed the pipe, and a ProtoException means an unreadable frame. These
                         // drop only this connection, and the outer loop then opens a fresh pipe.
-                        rObject = Serializer.DeserializeWithLengthPrefix<MessageBase>(_pipeToServer, PrefixStyle.Base128);
+                        message = Serializer.DeserializeWithLengthPrefix<MessageBase>(_pipeToServer, PrefixStyle.Base128);
                     }
                     catch (ObjectDisposedException)
                     {
@@ -479,12 +468,12 @@ namespace Welvanix.DisplayLink.Inputs.EvraBex
                         break;
                     }
 
-                    if (rObject == null)
+                    if (message == null)
                     {
                         break;
                     }
 
-                    shouldExit = ProcessMessage(rObject);
+                    shouldExit = ProcessMessage(message);
                     if (shouldExit)
                         break;
                 }
