@@ -219,8 +219,10 @@ namespace DisplayLink.Tests
                 // The server notices the leave on its next read and opens a fresh pipe.
                 Thread.Sleep(500);
 
+                // Pools stay active for the next client, so a lane tick can reach it before the
+                // version does.
                 using (var second = new PipeClient())
-                    Assert.Equal("7", Assert.IsType<ApiVersionNumberMessage>(second.Read()).VersionNumber);
+                    Assert.Equal("7", second.ReadUntil<ApiVersionNumberMessage>(PoolIdentifier.None, 0).VersionNumber);
             }
         }
     }
