@@ -10,7 +10,7 @@ namespace Welvanix.DisplayLink.MainApplicationBase
         [STAThread]
         public static void Main(string[] args)
         {
-            Initialization.SetPowerManagmentValues();
+            Initialization.SetPowerManagementValues();
 
             if (!System.Diagnostics.Debugger.IsAttached)
             {

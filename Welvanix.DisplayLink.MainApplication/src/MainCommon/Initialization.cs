@@ -18,7 +18,7 @@ namespace Welvanix.DisplayLink.MainCommon
         /// Keeps the system and the display awake while DisplayLink runs. Where the OS has no such
         /// call the start goes on without it.
         /// </summary>
-        public static void SetPowerManagmentValues()
+        public static void SetPowerManagementValues()
         {
             try
             {
