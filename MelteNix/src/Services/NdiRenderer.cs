@@ -173,8 +173,8 @@ internal class NdiRenderer : BindableBase
                        LanesBottomEdgeOffsetY = 20
                    };
 
-        FullFrameWidth = 1920;
-        FullFrameHeight = 1080;
+        FullFrameWidth = hiDefWidth;
+        FullFrameHeight = hiDefHeight;
 
         // All handlers run on background threads, not on the render thread, and they change the
         // same lane objects that the render loop reads.

@@ -190,8 +190,8 @@ internal class RendererViewModel : ViewModelBase
         }
         else
         {
-            Renderer.FullFrameWidth = 1920;
-            Renderer.FullFrameHeight = 1080;
+            Renderer.FullFrameWidth = NdiRenderer.hiDefWidth;
+            Renderer.FullFrameHeight = NdiRenderer.hiDefHeight;
             if (atStartup == false && halfFrame)
             {
                 // Doubling reverses the halving when the frame goes back to 1920x1080.
